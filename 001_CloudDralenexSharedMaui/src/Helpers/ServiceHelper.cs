@@ -1,0 +1,33 @@
+using System;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Maui;
+
+
+namespace Cloud.Dralenex.Shared.Maui.Helpers;
+
+public static class ServiceHelper
+{
+    /// <summary>
+    /// Read on every call, so it always reflects the running app's container.
+    /// </summary>
+    public static IServiceProvider? Current => MauiWinUIApplication.Current.Services;
+
+    //
+    // Summary:
+    //     Get service of type T from the MauiWinUIApplication.Current.Services.
+    //
+    // Returns:
+    //     A service of type T. Note that T can be any nullable type. The DI system will
+    //     return null if no service registration for type T is found.
+    public static T? GetService<T>()
+        where T : class
+    {
+        IServiceProvider? current = Current;
+        if (current != null)
+        {
+            return current.GetService<T>();
+        }
+
+        return null;
+    }
+}

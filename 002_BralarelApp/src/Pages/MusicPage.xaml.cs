@@ -1,0 +1,16 @@
+using Bralarel.App.Services;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Bralarel.App.Pages;
+
+internal partial class MusicPage : ContentPage
+{
+    public MusicPageViewModel DefaultViewModel { get; set; }
+
+    public MusicPage(MusicPageViewModel viewModel)
+    {
+        // Set before InitializeComponent so the view model exists when the XAML layout is built.
+        DefaultViewModel = viewModel;
+        InitializeComponent();
+    }
+}
