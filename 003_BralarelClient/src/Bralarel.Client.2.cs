@@ -109,6 +109,21 @@ namespace Bralarel.Client {
         [System.Runtime.Serialization.EnumMember(Value = @"Book")]
         Book = 9,
     
+        [System.Runtime.Serialization.EnumMember(Value = @"Tag")]
+        Tag = 10,
+    
+        [System.Runtime.Serialization.EnumMember(Value = @"Genre")]
+        Genre = 11,
+    
+        [System.Runtime.Serialization.EnumMember(Value = @"ActionItems")]
+        ActionItems = 12,
+    
+        [System.Runtime.Serialization.EnumMember(Value = @"DisplayItems")]
+        DisplayItems = 13,
+    
+        [System.Runtime.Serialization.EnumMember(Value = @"WebPage")]
+        WebPage = 14,
+    
     }
 
     [System.CodeDom.Compiler.GeneratedCode("NJsonSchema", "14.7.1.0 (NJsonSchema v11.6.1.0 (Newtonsoft.Json v13.0.0.0))")]

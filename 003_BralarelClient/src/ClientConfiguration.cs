@@ -12,6 +12,8 @@ namespace Bralarel.Client
 
     public partial class WebSocketClient
     {
+        public HubConnection Connection { get; }
+
         public WebSocketClient(string serverUrl, string? apiKey = null, string? sessionKey = null)
         {
             // Only one header is ever sent: when both keys are given, the session key overwrites
@@ -31,7 +33,7 @@ namespace Bralarel.Client
             
             // The hub endpoint is the server URL with "/ws" appended, so a trailing slash in
             // serverUrl yields "//ws".
-            new HubConnectionBuilder()
+            Connection = new HubConnectionBuilder()
                 .WithUrl(serverUrl + "/ws", connection =>
                 {
                     connection.Headers.Add(headerName, headerValue);
