@@ -29,5 +29,5 @@ public static class LocalizeHelper
         }
     }
 
-    public static string Localize(string resourceKey, object? data = null) => Shared.Helpers.LocalizeHelper.Localize(_languageFiles, resourceKey, data);
+    public static string Localize(this string resourceKey, object? data = null) => Shared.Helpers.LocalizeHelper.Localize(_languageFiles, resourceKey, data);
 }

@@ -1,5 +1,7 @@
+#if WINDOWS
 using Windows.ApplicationModel;
 using Windows.Storage;
+#endif
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
@@ -15,8 +17,10 @@ public static class ResourceHelper
     /// </summary>
     public static IEnumerable<string> ListAssets(params string[] path)
     {
+#if WINDOWS
         if (AppInfo.Current.PackagingModel == AppPackagingModel.Packaged)
             return Package.Current.InstalledLocation.GetFolderAsync(string.Join(Path.DirectorySeparatorChar, path)).GetAwaiter().GetResult().GetFilesAsync().GetAwaiter().GetResult().Select(f => f.Name);
+#endif
 
         // When unpackaged, the path is relative to the current working directory.
         return Directory.GetFiles(string.Join(Path.DirectorySeparatorChar, path)).Select(o => Path.GetFileName(o));

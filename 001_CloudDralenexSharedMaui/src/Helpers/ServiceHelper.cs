@@ -10,11 +10,11 @@ public static class ServiceHelper
     /// <summary>
     /// Read on every call, so it always reflects the running app's container.
     /// </summary>
-    public static IServiceProvider? Current => MauiWinUIApplication.Current.Services;
+    public static IServiceProvider? Current => IPlatformApplication.Current?.Services;
 
     //
     // Summary:
-    //     Get service of type T from the MauiWinUIApplication.Current.Services.
+    //     Get service of type T from the IPlatformApplication.Current.Services.
     //
     // Returns:
     //     A service of type T. Note that T can be any nullable type. The DI system will

@@ -1,6 +1,8 @@
 using System.Reactive.Subjects;
 using Azure.Storage.Blobs;
+#if WINDOWS
 using Cloud.Dralenex.Shared.Maui.Platforms.Windows;
+#endif
 using Cloud.Dralenex.Shared.Models;
 using Cloud.Dralenex.Shared.Services;
 using CommunityToolkit.Maui.Alerts;

@@ -1,0 +1,23 @@
+// Stands in for CommunityToolkit.Maui's builder extensions and assembly-level XAML namespace.
+[assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Behaviors")]
+[assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Converters")]
+[assembly: XmlnsDefinition("http://schemas.microsoft.com/dotnet/2022/maui/toolkit", "CommunityToolkit.Maui.Views")]
+
+namespace CommunityToolkit.Maui;
+
+public class Options
+{
+    public static bool ShouldEnableSnackbarOnWindows { get; private set; }
+    public void SetShouldEnableSnackbarOnWindows(bool value) => ShouldEnableSnackbarOnWindows = value;
+}
+
+public static class AppBuilderExtensions
+{
+    public static MauiAppBuilder UseMauiCommunityToolkit(this MauiAppBuilder builder, Action<Options>? options = null)
+    {
+        options?.Invoke(new Options());
+        return builder;
+    }
+
+    public static MauiAppBuilder UseMauiCommunityToolkitMediaElement(this MauiAppBuilder builder) => builder;
+}
