@@ -12,7 +12,6 @@ using NLog;
 
 namespace Bralarel.App;
 
-[XamlFilePath("AppShell.xaml")]
 internal partial class AppShell
 {
    #region Private Fields
@@ -77,6 +76,7 @@ internal partial class AppShell
       Routing.RegisterRoute("lyricsviewer", typeof(LyricsViewerPage));
       Routing.RegisterRoute("home", typeof(HomePage));
       Routing.RegisterRoute("notes", typeof(NotesPage));
+      Routing.RegisterRoute("note", typeof(NotesPage));
 
       _globalStateService = globalStateService;
 

@@ -1,5 +1,5 @@
 #if WINDOWS
-using Windows.ApplicationModel;
+using Package = Windows.ApplicationModel.Package;
 using Windows.Storage;
 #endif
 using Microsoft.Maui;

@@ -20,7 +20,6 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using System.Threading.Tasks;
-using Bralarel.App.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 
@@ -341,7 +340,7 @@ internal partial class BooksPageViewModel : ObservableObject
 					// one that compares equal to it.
 					Items.Remove ( m.Item );
 					break;
-				case ItemEventType.Create:
+				case ItemEventType.Add:
 				default:
 					break;
 			}

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Bralarel.App.ViewModels.Pages;
 using Cloud.Dralenex.Shared.Shared.Helpers;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;

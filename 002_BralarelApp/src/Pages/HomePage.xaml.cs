@@ -1,8 +1,6 @@
 using Bralarel.App.Services;
-using Bralarel.App.ViewModels;
 using Bralarel.Client;
 using Cloud.Dralenex.Shared.Maui.Helpers;
-using Cloud.Dralenex.Shared.Maui.Interfaces;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.ObjectModel;

@@ -5,7 +5,6 @@ using Bralarel.App.Views;
 using Bralarel.Client;
 using Cloud.Dralenex.Shared.Maui;
 using Cloud.Dralenex.Shared.Maui.Helpers;
-using Cloud.Dralenex.Shared.Maui.Messages;
 using Cloud.Dralenex.Shared.Maui.Models;
 using Cloud.Dralenex.Shared.Maui.Services;
 using Cloud.Dralenex.Shared.Shared.Helpers;

@@ -1,6 +1,4 @@
 using Bralarel.Client;
-using Bralarel.App.ViewModels;
-using CommunityToolkit.Maui.Extensions;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Converters;
@@ -46,7 +44,7 @@ internal partial class MusicPage : ContentPage
 
         var titleLabel = new Label();
         titleLabel.SetBinding(Label.TextProperty, "Title");
-        titleLabel.FontSize = Device.GetNamedSize(NamedSize.Title, typeof(Label));
+        titleLabel.FontSize = Microsoft.Maui.Controls.Device.GetNamedSize(NamedSize.Title, typeof(Label));
         titleLabel.VerticalOptions = LayoutOptions.Center;
         trackDetails.Children.Add(titleLabel);
 

@@ -97,7 +97,7 @@ nameof(PauseButton))]
         var tracksLayout = new StackLayout();
         tracksLayout.SetBinding(BindableLayout.ItemsSourceProperty, "DefaultViewModel.Tracks");
         tracksLayout.Spacing = 5;
-        var trackTemplate = new DataTemplate(new TrackItemTemplate { root = this }.LoadDataTemplate);
+        var trackTemplate = CreateTrackTemplate();
         BindableLayout.SetItemTemplate(tracksLayout, trackTemplate);
         var tracksScrollView = new ScrollView
         {

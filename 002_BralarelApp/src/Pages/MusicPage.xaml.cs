@@ -7,6 +7,9 @@ internal partial class MusicPage : ContentPage
 {
     public MusicPageViewModel DefaultViewModel { get; set; }
 
+    private MusicPage ThePage;
+    private Button PauseButton;
+
     public MusicPage(MusicPageViewModel viewModel)
     {
         // Set before InitializeComponent so the view model exists when the XAML layout is built.

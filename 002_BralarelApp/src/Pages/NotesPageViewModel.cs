@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Bralarel.App.Services;
-using Bralarel.App.Utils;
 using Bralarel.Client;
 using Cloud.Dralenex.Shared.Maui.Helpers;
 using Cloud.Dralenex.Shared.Maui.Services;

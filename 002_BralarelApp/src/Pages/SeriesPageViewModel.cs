@@ -224,8 +224,8 @@ internal partial class SeriesPageViewModel : ObservableObject
             _comicLibraryClient.ContentItemsListAsync(
                 0,
                 1,
-                readStatus: "not-read",
-                containerId: series.Id), "messages.errorWhileLoadingItems");
+                views: "not-read",
+                seriesId: series.Id), "messages.errorWhileLoadingItems");
 
         if (result == null) return;
 

@@ -1,5 +1,4 @@
 using Bralarel.App.Pages;
-using CommunityToolkit.Maui.Core.Extensions;
 using Maui.BindableProperty.Generator.Core;
 using System.Windows.Input;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
-using Bralarel.Client.API.Models;
 using Cloud.Dralenex.Shared.Maui.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 
@@ -63,7 +62,7 @@ internal partial class LibraryFilterBoxModel : ObservableObject
    /// Gets a comma-separated string of selected tags.
    /// </summary>
    /// <param name="depth">Maximum depth to use when looking for checked tags.</param>
-   public string JoinedSelectedTags(int depth)
+   public string JoinedSelectedTags(int depth = 0)
       => string.Join(",", SelectedCheckBoxes(depth).Select(static o => o.Value));
 
    /// <summary>

@@ -1,6 +1,4 @@
 using Bralarel.Client;
-using Cloud.Dralenex.Shared.Maui.Graphics.Controls;
-using Cloud.Dralenex.Shared.Maui.Graphics.Models;
 using Cloud.Dralenex.Shared.Maui.Models;
 using Maui.BindableProperty.Generator.Core;
 using System.Collections.ObjectModel;
@@ -13,15 +11,15 @@ namespace Bralarel.App.Views;
 internal partial class LibraryItemsList : ContentView
 {
     public int RemainingItemsThreshold { get; set; }
-    [AutoBindableProperty]
+    [AutoBindable]
     private ObservableCollection<BaseItem> _items;
-    [AutoBindableProperty]
+    [AutoBindable]
     private ICommand _remainingItemsThresholdReachedCommand;
-    [AutoBindableProperty]
+    [AutoBindable]
     private Action _remainingItemsThresholdReachedAction;
-    [AutoBindableProperty]
+    [AutoBindable]
     private ICommand _reloadItemsCommand;
-    [AutoBindableProperty]
+    [AutoBindable]
     private List<DynamicCommand> _commands;
     public BehaviorSubject<bool> _remainingItemsThresholdReachedSubject { get; } = new BehaviorSubject<bool>(false);
     private readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();

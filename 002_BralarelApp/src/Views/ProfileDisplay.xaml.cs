@@ -7,7 +7,6 @@ using Cloud.Dralenex.Shared.Maui.Behaviors;
 using Cloud.Dralenex.Shared.Maui.Helpers;
 using Maui.BindableProperty.Generator.Core;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Internals;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Devices;

@@ -1,0 +1,85 @@
+// Shared by the app's tests: the server replacement (stubs/BralarelServer) in-process on a free
+// loopback port, and the app started on the headless host (stubs/HeadlessHost) with a data folder of
+// its own and a device name of its own (so API keys don't mix between tests). Tests run one at a
+// time: the MAUI platform's statics (Application.Current, the Essentials) serve one app at a time.
+using Bralarel.Client;
+using HeadlessHost;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Bralarel.App.Tests;
+
+public sealed class ServerFixture : IAsyncLifetime
+{
+    private WebApplication? _server;
+
+    public string Url { get; private set; } = "";
+
+    /// <summary>The server's in-memory library (lock it while changing it).</summary>
+    public BralarelServer.Library Library => _server!.Services.GetRequiredService<BralarelServer.Library>();
+
+    public async Task InitializeAsync()
+    {
+        _server = BralarelServer.ServerApp.Build(["--urls", "http://127.0.0.1:0"]);
+        await _server.StartAsync();
+        Url = _server.Urls.First();
+    }
+
+    public async Task DisposeAsync() => await _server!.DisposeAsync();
+}
+
+[CollectionDefinition("app")]
+public sealed class AppCollection : ICollectionFixture<ServerFixture>;
+
+[Collection("app")]
+public abstract class AppTestBase(ServerFixture server) : IAsyncLifetime
+{
+    private readonly string _data = Path.Combine(Path.GetTempPath(), "bralarel-tests", Guid.NewGuid().ToString("N"));
+
+    protected ServerFixture Server { get; } = server;
+
+    protected HeadlessApp App { get; private set; } = null!;
+
+    protected string DeviceName { get; } = "test-" + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>The API key's display name the app gives this device.</summary>
+    protected string KeyName => $"{DeviceName} (Bralarel HeadlessHost)";
+
+    public Task InitializeAsync() => StartAsync();
+
+    /// <summary>Starts the app (again, on the same data folder when restarted).</summary>
+    protected async Task StartAsync()
+    {
+        if (App != null) await App.DisposeAsync();
+        App = await HeadlessPlatform.StartAsync(new HostOptions
+        {
+            ServerUrl = Server.Url,
+            DataDirectory = _data,
+            DeviceName = DeviceName,
+            Echo = false,
+            Settings = { ["UpdaterManifestUri"] = Server.Url + "/updates/manifest.json" },
+        });
+    }
+
+    /// <summary>Logs in through the login page and waits for home.</summary>
+    protected async Task LoginAsync(string user = "demo", string password = "demo")
+    {
+        await App.WaitForRouteAsync("login");
+        await App.LoginAsync(user, password);
+        await App.WaitForRouteAsync("//home");
+    }
+
+    protected T Get<T>() where T : notnull => App.Services.GetRequiredService<T>();
+
+    /// <summary>The signed-in profile as the server has it.</summary>
+    protected Task<Profile> ServerProfileAsync(string apiKey) =>
+        new CurrentProfileClient(Server.Url, new HttpClient()) { ApiKey = apiKey }.SingleAsync();
+
+    public async Task DisposeAsync()
+    {
+        await App.DisposeAsync();
+        try { Directory.Delete(_data, true); } catch (IOException) { }
+    }
+}

@@ -1,0 +1,102 @@
+using Bralarel.App.Pages;
+using Bralarel.App.Services;
+using Bralarel.App.Views;
+using Bralarel.Client;
+
+namespace Bralarel.App.Tests;
+
+public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
+{
+    [Fact]
+    public async Task StartWithoutSavedKeyShowsLogin()
+    {
+        await App.WaitForRouteAsync("login");
+        Assert.IsType<LoginPage>(await App.InvokeAsync(() => App.CurrentPage));
+    }
+
+    [Fact]
+    public async Task LoginReachesHomeAndSecondLoginReusesDeviceKey()
+    {
+        await LoginAsync();
+        var key = Get<GlobalStateService>().ApiKey!;
+        Assert.Single((await ServerProfileAsync(key)).ApiKeys, o => o.DisplayName == KeyName);
+
+        await App.ChooseMenuAsync("Log out");
+        await LoginAsync();
+
+        Assert.Equal(key, Get<GlobalStateService>().ApiKey);
+        Assert.Single((await ServerProfileAsync(key)).ApiKeys, o => o.DisplayName == KeyName);
+    }
+
+    [Theory]
+    [InlineData("", "Please fill in all fields")]
+    [InlineData("wrong", "Authentication failed")]
+    public async Task EmptyFieldOrWrongPasswordToastsAndStaysOnLogin(string password, string toast)
+    {
+        await App.WaitForRouteAsync("login");
+        await App.LoginAsync("demo", password);
+
+        await App.WaitForLineAsync("toast: " + toast);
+        Assert.EndsWith("/login", await App.InvokeAsync(() => App.Location));
+        Assert.Null(Get<GlobalStateService>().ApiKey);
+    }
+
+    [Fact]
+    public async Task RestartWithSavedKeyGoesStraightHome()
+    {
+        await LoginAsync();
+
+        await StartAsync();
+        await App.WaitForAsync(() => Get<GlobalStateService>().Profile != null);
+        await App.WaitForRouteAsync("//home");
+        Assert.DoesNotContain(App.Lines, o => o.Contains("login"));
+    }
+
+    [Theory]
+    [InlineData("flyout")]
+    [InlineData("settings")]
+    public async Task LogoutReturnsToLogin(string from)
+    {
+        await LoginAsync();
+
+        if (from == "flyout") await App.ChooseMenuAsync("Log out");
+        else await App.InvokeAsync(() => { Get<SettingsPage>().DefaultViewModel.LogoutCommand.Execute(null); return true; });
+
+        await App.WaitForRouteAsync("login");
+        Assert.Null(Get<GlobalStateService>().Profile);
+    }
+
+    [Fact]
+    public async Task HomeListsComicStatisticsAndFlyoutHeaderShowsProfile()
+    {
+        await LoginAsync();
+        var apiKey = Get<GlobalStateService>().ApiKey;
+        var profile = await ServerProfileAsync(apiKey!);
+
+        var home = (HomePage)(await App.InvokeAsync(() => App.CurrentPage))!;
+        await App.WaitForAsync(() => home.DefaultViewModel.Statistics.Count > 0);
+        Assert.Equal("Comics", home.DefaultViewModel.Statistics[0].LibraryName);
+        Assert.NotEmpty(home.DefaultViewModel.Statistics[0].Recent);
+
+        var header = await App.InvokeAsync(() => ((Element)App.Shell.FlyoutHeader).GetVisualTreeDescendants().OfType<ProfileDisplay>().Single());
+        await App.WaitForAsync(() => header.GetVisualTreeDescendants().OfType<Label>().Single().Text == profile.DisplayName);
+        Assert.Equal($"{Server.Url}/api/common/avatarimage/{profile.Avatar}/128x128?apiKey={apiKey}", header.ProfileAvatarUrl);
+    }
+
+    [Fact]
+    public async Task MenuGainsBackgroundTasksAndEmbeddedAppsThatOpenInWebView()
+    {
+        await LoginAsync();
+        var configuration = await new ConfigurationClient(Server.Url, new HttpClient()) { ApiKey = Get<GlobalStateService>().ApiKey }.SingleAsync();
+        var apps = configuration.Integrations!.EmbeddedApps!;
+
+        await App.WaitForAsync(() => App.MenuItems.Count > 1);
+        Assert.Equal(["Log out", "Background tasks", .. apps.Values], (await App.MenuItemsAsync()).Select(o => o.Text));
+
+        var (url, name) = apps.First();
+        await App.ChooseMenuAsync(name);
+        await App.WaitForRouteAsync("webview");
+        var page = (WebViewPage)(await App.InvokeAsync(() => App.CurrentPage))!;
+        Assert.Equal(new Uri(new Uri(Server.Url), url).AbsoluteUri, page.DefaultViewModel.Item.Url);
+    }
+}
