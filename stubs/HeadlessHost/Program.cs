@@ -4,6 +4,11 @@
 //   goto ROUTE            shell navigation, e.g. goto //comics
 //   menu [TEXT]           list the flyout's menu items, or choose the one with that text
 //   alerts yes|no         the answer to accept/decline dialogs
+//   show                  list the shown page's visible labels and buttons (a button by its tooltip or text)
+//   press TEXT [N]        press the N-th (default first) visible button of that tooltip or text
+//   items                 list the shown list's rows as their cards show them (progress, actions, status)
+//   click TITLE | ACTION  click the action of the row with that title
+//   vm NAME [VALUE]       run the page view model's NAME command, or print (set) its NAME property
 //   quit
 // Options: --server URL, --data FOLDER, --alerts yes|no, --device NAME, --setting KEY=VALUE.
 using System.Runtime.InteropServices;
@@ -49,6 +54,47 @@ _ = Task.Run(async () =>
                     break;
                 case "menu": await app.ChooseMenuAsync(string.Join(' ', words.Skip(1))); break;
                 case "alerts": app.AlertAnswer = words[1] != "no"; break;
+                case "show":
+                    foreach (var shown in await app.InvokeAsync(() => Shown(app).Select(o => $"[{(o is Button ? "button" : "label")}] {Name(o)}{(o.IsEnabled ? "" : " (disabled)")}").ToList()))
+                        app.Report(shown);
+                    break;
+                case "press":
+                    var numbered = int.TryParse(words[^1], out var n);
+                    var text = string.Join(' ', words[1..(numbered ? ^1 : ^0)]);
+                    if (!numbered) n = 1;
+                    var enabled = await app.InvokeAsync(() =>
+                    {
+                        var button = Shown(app).OfType<Button>().Where(o => Name(o) == text).ElementAt(n - 1);
+                        button.SendClicked();
+                        return button.IsEnabled;
+                    });
+                    app.Report($"[host] pressed {text} {n}{(enabled ? "" : " (disabled)")}");
+                    break;
+                case "items":
+                    foreach (var row in await app.InvokeAsync(() => Rows(app).Select(o => $"[item] {((Bralarel.Client.BaseItem)o.Item).Title} ({o.Item.GetType().GetProperty("ProgressFormatted")?.GetValue(o.Item)}) | {string.Join(", ", o.ShownCommands.Where(c => !c.ShowDisplayNameAsStatusMessage).Select(c => c.DisplayName))}{string.Concat(o.StatusMessages.Select(m => " | " + m))}").ToList()))
+                        app.Report(row);
+                    break;
+                case "click":
+                    var (title, action) = (line[6..].Split('|')[0].Trim(), line.Split('|')[1].Trim());
+                    await app.InvokeAsync(() =>
+                    {
+                        var card = Rows(app).First(o => ((Bralarel.Client.BaseItem)o.Item).Title == title);
+                        card.ShownCommands.First(o => o.DisplayName == action).Command!.Execute(card.Item);
+                        return true;
+                    });
+                    app.Report($"[host] clicked {action} on {title}");
+                    break;
+                case "vm":
+                    var report = await app.InvokeAsync(() =>
+                    {
+                        var vm = app.CurrentPage!.GetType().GetProperty("DefaultViewModel")!.GetValue(app.CurrentPage)!;
+                        if (vm.GetType().GetProperty(words[1] + "Command")?.GetValue(vm) is System.Windows.Input.ICommand command) { command.Execute(null); return $"ran {words[1]}"; }
+                        var property = vm.GetType().GetProperty(words[1])!;
+                        if (words.Length > 2) property.SetValue(vm, Convert.ChangeType(string.Join(' ', words[2..]), property.PropertyType));
+                        return $"{words[1]} = {(property.GetValue(vm) is System.Collections.IList list ? string.Join(", ", list.Cast<object>().Select(o => (o as Bralarel.Client.BaseItem)?.Title ?? o)) : property.GetValue(vm))}";
+                    });
+                    app.Report($"[vm] {report}");
+                    break;
                 case "quit": stop.TrySetResult(); return;
                 default: app.Report($"[host] unknown command: {line}"); break;
             }
@@ -62,3 +108,17 @@ _ = Task.Run(async () =>
 
 await stop.Task;
 return 0;
+
+// The shown page's labels and buttons that are visible (with every parent), in the tree's order.
+static IEnumerable<View> Shown(HeadlessApp app) => app.CurrentPage!.GetVisualTreeDescendants().OfType<View>()
+    .Where(o => o is Label or Button && Visible(o));
+
+static bool Visible(Element? element) => element == null || (element is not VisualElement v || v.IsVisible) && Visible(element.Parent);
+
+static string? Name(View view) => view is Button button
+    ? ToolTipProperties.GetText(button) as string ?? button.Text
+    : ((Label)view).FormattedText?.ToString() ?? ((Label)view).Text;
+
+// The rows of the shown list (the CollectionView draws none here), each as the card it would show.
+static IEnumerable<Cloud.Dralenex.Shared.Maui.Views.Card> Rows(HeadlessApp app) => app.CurrentPage!.GetVisualTreeDescendants().OfType<Bralarel.App.Views.LibraryItemsList>()
+    .SelectMany(list => list.Items.ToArray().Select(item => new Cloud.Dralenex.Shared.Maui.Views.Card { Commands = list.Commands, Item = item }));
