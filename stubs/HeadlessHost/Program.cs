@@ -91,7 +91,7 @@ _ = Task.Run(async () =>
                         if (vm.GetType().GetProperty(words[1] + "Command")?.GetValue(vm) is System.Windows.Input.ICommand command) { command.Execute(null); return $"ran {words[1]}"; }
                         var property = vm.GetType().GetProperty(words[1])!;
                         if (words.Length > 2) property.SetValue(vm, Convert.ChangeType(string.Join(' ', words[2..]), property.PropertyType));
-                        return $"{words[1]} = {(property.GetValue(vm) is System.Collections.IList list ? string.Join(", ", list.Cast<object>().Select(o => (o as Bralarel.Client.BaseItem)?.Title ?? o)) : property.GetValue(vm))}";
+                        return $"{words[1]} = {(property.GetValue(vm) is System.Collections.IList list ? string.Join(", ", list.Cast<object>().Select(o => o.GetType().GetProperty("Title")?.GetValue(o) ?? o)) : property.GetValue(vm))}";
                     });
                     app.Report($"[vm] {report}");
                     break;

@@ -29,8 +29,10 @@ public static class CursorBehavior
     static void OnCursorChanged(BindableObject bindable, object oldValue, object newValue)
     {
 #if WINDOWS
+        // With the element's own context once it has a handler: another context would make it a
+        // second native view instead of finding the shown one.
         if (bindable is VisualElement visualElement)
-            visualElement.SetCustomCursor((CursorIcons)newValue, Application.Current?.Handler?.MauiContext);
+            visualElement.HandlerChanged += (_, _) => visualElement.SetCustomCursor((CursorIcons)newValue, visualElement.Handler?.MauiContext);
 #endif
     }
 }
