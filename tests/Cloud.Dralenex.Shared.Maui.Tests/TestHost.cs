@@ -1,6 +1,9 @@
 using System.Reflection;
 using Microsoft.Maui.Dispatching;
 
+// MAUI's run-time XAML loader keeps a cache that is not safe across threads.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Cloud.Dralenex.Shared.Maui.Tests;
 
 /// <summary>
