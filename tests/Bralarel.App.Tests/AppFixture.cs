@@ -2,7 +2,10 @@
 // loopback port, and the app started on the headless host (stubs/HeadlessHost) with a data folder of
 // its own and a device name of its own (so API keys don't mix between tests). Tests run one at a
 // time: the MAUI platform's statics (Application.Current, the Essentials) serve one app at a time.
+using System.Reflection;
+using Bralarel.App.Views;
 using Bralarel.Client;
+using Cloud.Dralenex.Shared.Maui.Services;
 using HeadlessHost;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
@@ -47,7 +50,7 @@ public abstract class AppTestBase(ServerFixture server) : IAsyncLifetime
     /// <summary>The API key's display name the app gives this device.</summary>
     protected string KeyName => $"{DeviceName} (Bralarel HeadlessHost)";
 
-    public Task InitializeAsync() => StartAsync();
+    public virtual Task InitializeAsync() => StartAsync();
 
     /// <summary>Starts the app (again, on the same data folder when restarted).</summary>
     protected async Task StartAsync()
@@ -77,9 +80,59 @@ public abstract class AppTestBase(ServerFixture server) : IAsyncLifetime
     protected Task<Profile> ServerProfileAsync(string apiKey) =>
         new CurrentProfileClient(Server.Url, new HttpClient()) { ApiKey = apiKey }.SingleAsync();
 
-    public async Task DisposeAsync()
+    /// <summary>The server's in-memory library (lock it while changing it).</summary>
+    protected BralarelServer.Library Library => Server.Library;
+
+    protected Task OnUiAsync(Action action) => App.InvokeAsync(() => { action(); return true; });
+
+    /// <summary>Waits for the loads under way to end (the working indicator goes off).</summary>
+    protected async Task SettledAsync()
+    {
+        await Task.Delay(300);
+        await App.WaitForAsync(() => !Get<IsWorkingService>().IsWorkingSubject.Value);
+    }
+
+    /// <summary>The page shown once the shell is at the route.</summary>
+    protected async Task<TPage> PageAsync<TPage>(string route) where TPage : Page
+    {
+        await App.WaitForRouteAsync(route);
+        return (TPage)(await App.InvokeAsync(() => App.CurrentPage))!;
+    }
+
+    protected async Task<TPage> OpenAsync<TPage>(string route) where TPage : Page
+    {
+        await App.GoToAsync(route);
+        return await PageAsync<TPage>(route);
+    }
+
+    /// <summary>Scrolls the page's list near its end (the list asks for more items).</summary>
+    protected Task LoadMoreAsync() => OnUiAsync(() =>
+        App.CurrentPage!.GetVisualTreeDescendants().OfType<LibraryItemsList>().Single().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+
+    /// <summary>What the platform does on a tap (SendTapped is internal).</summary>
+    protected static void Tap(IGestureRecognizer tap, View view) =>
+        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [view, null]);
+
+    public virtual async Task DisposeAsync()
     {
         await App.DisposeAsync();
         try { Directory.Delete(_data, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>Tests that change the server's library: each test gets a server of its own, and is logged in.</summary>
+public abstract class OwnServerTestBase() : AppTestBase(new ServerFixture())
+{
+    public override async Task InitializeAsync()
+    {
+        await Server.InitializeAsync();
+        await base.InitializeAsync();
+        await LoginAsync();
+    }
+
+    public override async Task DisposeAsync()
+    {
+        await base.DisposeAsync();
+        await Server.DisposeAsync();
     }
 }

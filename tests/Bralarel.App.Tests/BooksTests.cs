@@ -3,35 +3,18 @@
 // sample book). The reader's web view is played by ReaderHandler: it records the scripts the view
 // model evaluates, and the test raises the page's messages as the script would post them.
 using System.Collections.Concurrent;
-using System.Reflection;
 using Bralarel.App.Pages;
-using Bralarel.App.Views;
 using Bralarel.App.Services;
 using Bralarel.Client;
-using BralarelServer;
 using Cloud.Dralenex.Shared.Maui.Services;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Handlers;
 
 namespace Bralarel.App.Tests;
 
-public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifetime
+public sealed class BooksTests : OwnServerTestBase
 {
     const string Open = "reader.open([\"OEBPS/ch1.xhtml\",\"OEBPS/ch2.xhtml\",\"OEBPS/ch3.xhtml\"], ";
-
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        await Server.InitializeAsync();
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await Server.DisposeAsync();
-    }
 
     [Fact]
     public async Task BooksPageListsByAuthorsTextAndSavedViewsAndLoadsMoreNearTheEnd()
@@ -51,7 +34,7 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         Assert.Equal(["Ada Marlowe", "Bo Writer"], books.Filter.Tags.Select(o => o.Label));
         Assert.Equal(["B", "T"], books.Filter.Initials);
 
-        await OnUiAsync(() => App.CurrentPage!.GetVisualTreeDescendants().OfType<LibraryItemsList>().Single().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+        await LoadMoreAsync();
         await App.WaitForAsync(() => books.Items.Count == 26);
         Assert.Equal(26, books.Items.Select(o => o.Id).Distinct().Count());
 
@@ -69,7 +52,7 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
             books.FilterChanged();
         });
         await StartAsync();
-        books = await OpenBooksAsync(login: false);
+        books = await OpenBooksAsync();
         Assert.Equal(["reading"], books.Filter.Views.Where(o => o.IsChecked).Select(o => o.Value));
     }
 
@@ -121,8 +104,7 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         var books = await OpenBooksAsync();
         await App.WaitForAsync(() => books.Items.Count == 1);
         await OnUiAsync(() => books.Commands[0].Action!(books.Items[0]));
-        await App.WaitForRouteAsync("bookviewer2");
-        var page = (BookViewerPage2)(await App.InvokeAsync(() => App.CurrentPage))!;
+        var page = await PageAsync<BookViewerPage2>("bookviewer2");
         var reader = page.DefaultViewModel;
         var view = reader.TheView!;
         var scripts = await App.InvokeAsync(() => ReaderHandler.Attach(view, App.Shell));
@@ -161,7 +143,6 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [InlineData("neither", 2, 0)]
     public async Task EpubReaderResumesFromTheNewerPositionOrTheLegacyProgress(string newer, int spineIndex, int paragraph)
     {
-        await LoginAsync();
         var book = await ServerBookAsync();
         if (newer != "neither")
         {
@@ -188,7 +169,6 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task EpubReaderKeepsPositionsLocallyProgressOnlyGrowsAndTheNewestReachesTheServerAfterQuiet()
     {
-        await LoginAsync();
         var book = (await ServerBookAsync())!;
         var (reader, _) = await OpenReaderAsync(book);
         await App.WaitForAsync(() => reader.CurrentEpub != null);
@@ -206,7 +186,6 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task EpubReaderDownloadsTheBookOnceAndAgainWhenTheSizeDiffers()
     {
-        await LoginAsync();
         var book = (await ServerBookAsync())!;
         var file = new FileInfo(System.IO.Path.Combine(FileSystem.CacheDirectory, "books", "b1.epub"));
         var (reader, _) = await OpenReaderAsync(book);
@@ -236,11 +215,9 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task PageReaderRendersPagesIntoLabelsTurnsThemAndSendsProgressAndFirstVisibleParagraph()
     {
-        await LoginAsync();
         var book = (await ServerBookAsync())!;
         await App.InvokeAsync(() => App.Shell.GoToAsync("bookviewer", new Dictionary<string, object> { ["book"] = book }));
-        await App.WaitForRouteAsync("bookviewer");
-        var reader = ((BookViewerPage)(await App.InvokeAsync(() => App.CurrentPage))!).DefaultViewModel;
+        var reader = (await PageAsync<BookViewerPage>("bookviewer")).DefaultViewModel;
         await App.WaitForAsync(() => reader.TheStack.Children.OfType<Rectangle>().Any());
         await Task.Delay(600); // the picker's first selection may fetch and render the page once more
 
@@ -276,9 +253,6 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         Assert.Equal(3, (await ServerBookAsync())!.Progress);
     }
 
-    private Library Library => ((WebApplication)typeof(ServerFixture).GetField("_server", BindingFlags.Instance | BindingFlags.NonPublic)!
-        .GetValue(Server)!).Services.GetRequiredService<Library>();
-
     private BookLibraryClient Client => new(Server.Url, new HttpClient()) { ApiKey = Get<GlobalStateService>().ApiKey };
 
     private async Task<Book?> ServerBookAsync() => (await Client.ContentItemsListAsync(id: "b1")).CurrentPage.SingleOrDefault();
@@ -288,13 +262,10 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     private static string Position(int spineIndex, int paragraph, double progress) =>
         $$"""{"type":"position","spineIndex":{{spineIndex}},"paragraph":{{paragraph}},"progress":{{progress.ToString(System.Globalization.CultureInfo.InvariantCulture)}}}""";
 
-    private async Task<BooksPageViewModel> OpenBooksAsync(bool login = true)
+    private async Task<BooksPageViewModel> OpenBooksAsync()
     {
-        if (login) await LoginAsync();
-        else await App.WaitForRouteAsync("//home");
-        await App.GoToAsync("//books");
-        await App.WaitForRouteAsync("//books");
-        return ((BooksPage)(await App.InvokeAsync(() => App.CurrentPage))!).DefaultViewModel;
+        await App.WaitForRouteAsync("//home");
+        return (await OpenAsync<BooksPage>("//books")).DefaultViewModel;
     }
 
     /// <summary>A reader view model (as the page gets it) on a played web view, told the page is ready.</summary>
@@ -309,15 +280,6 @@ public sealed class BooksTests() : AppTestBase(new ServerFixture()), IAsyncLifet
 
     /// <summary>A message from the reader's script, as the HybridWebView bridge delivers it.</summary>
     private Task PostAsync(HybridWebView view, string message) => OnUiAsync(() => ((IHybridWebView)view).RawMessageReceived(message));
-
-    private Task OnUiAsync(Action action) => App.InvokeAsync(() => { action(); return true; });
-
-    /// <summary>Waits for the lists' loads under way to end (the working indicator goes off).</summary>
-    private async Task SettledAsync()
-    {
-        await Task.Delay(300);
-        await App.WaitForAsync(() => !Get<IsWorkingService>().IsWorkingSubject.Value);
-    }
 
     private static async Task<T> EventuallyAsync<T>(Func<Task<T>> get, Func<T, bool> condition, TimeSpan timeout)
     {

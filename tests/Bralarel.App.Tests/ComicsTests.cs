@@ -2,7 +2,6 @@
 // through the real shell against a server replacement of each test's own (the tests mark, reorganize
 // and remove the sample series). A row's actions are clicked as its card shows them (Card).
 using System.Collections.ObjectModel;
-using System.Reflection;
 using Bralarel.App.Pages;
 using Bralarel.App.Views;
 using Bralarel.Client;
@@ -12,30 +11,17 @@ using Cloud.Dralenex.Shared.Maui.Views;
 
 namespace Bralarel.App.Tests;
 
-public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLifetime
+public sealed class ComicsTests : OwnServerTestBase
 {
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        await Server.InitializeAsync();
-        await StartAsync();
-        await LoginAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await Server.DisposeAsync();
-    }
-
     [Fact]
     public async Task SeriesPageShowsNotReadSeriesAndLoadsMoreNearTheEnd()
     {
-        lock (Server.Library)
+        lock (Library)
         {
             for (var i = 10; i < 35; i++)
             {
-                Server.Library.Series.Add(new Series { Id = $"z{i}", Title = $"Zine {i}" });
-                Server.Library.Issues.Add(new Issue { Id = $"zi{i}", ContainerId = $"z{i}", Title = "One", Number = 1, Length = 1 });
+                Library.Series.Add(new Series { Id = $"z{i}", Title = $"Zine {i}" });
+                Library.Issues.Add(new Issue { Id = $"zi{i}", ContainerId = $"z{i}", Title = "One", Number = 1, Length = 1 });
             }
         }
         var comics = await ComicsAsync();
@@ -43,7 +29,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
         await App.WaitForAsync(() => comics.Items.Count == 20);
         Assert.Equal(["Ash and Ember", "Night Owls", "Zine 10"], Titles(comics.Items).Take(3));
 
-        await OnUiAsync(() => Find<LibraryItemsList>().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+        await LoadMoreAsync();
         await App.WaitForAsync(() => comics.Items.Count == 27);
         Assert.Equal(27, comics.Items.ToArray().Select(o => o.Id).Distinct().Count());
     }
@@ -107,7 +93,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
         App.AlertAnswer = true;
         await ClickAsync(comics.Commands, Row(comics.Items, "Night Owls"), "Remove");
         await ShowsAsync(comics.Items, "Ash and Ember");
-        lock (Server.Library) Assert.DoesNotContain(Server.Library.Series, o => o.Id == "s3");
+        lock (Library) Assert.DoesNotContain(Library.Series, o => o.Id == "s3");
     }
 
     [Fact]
@@ -129,7 +115,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
 
         await ClickAsync(search.Commands!, search.Results[0], "Choose this");
         await App.WaitForRouteAsync("//comics");
-        lock (Server.Library) Assert.Equal(4051, Server.Library.Series.Single(o => o.Id == "s1").ComicVineId);
+        lock (Library) Assert.Equal(4051, Library.Series.Single(o => o.Id == "s1").ComicVineId);
         await App.WaitForAsync(() => Row(comics.Items, "Ash and Ember") != ash);
         await ClickAsync(comics.Commands, Row(comics.Items, "Ash and Ember"), "Open on ComicVine");
         await App.WaitForLineAsync("[browser] https://comicvine.gamespot.com/ash-and-ember/4050-4051/");
@@ -153,15 +139,15 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
     [Fact]
     public async Task IssuesPageListsFiltersPagesAndOpensTheViewer()
     {
-        lock (Server.Library)
+        lock (Library)
         {
-            for (var i = 4; i < 110; i++) Server.Library.Issues.Add(new Issue { Id = $"x{i}", ContainerId = "s1", Title = "Extra", Number = i, Volume = 1, Length = 1 });
+            for (var i = 4; i < 110; i++) Library.Issues.Add(new Issue { Id = $"x{i}", ContainerId = "s1", Title = "Extra", Number = i, Volume = 1, Length = 1 });
         }
         var issues = await IssuesAsync("Ash and Ember");
         Assert.Equal("Ash and Ember", issues.Series.Title);
         await App.WaitForAsync(() => issues.Items.Count == 100);
         Assert.Equal(["#2 Kindling", "#3 Blaze", "#4 Extra"], Titles(issues.Items).Take(3));
-        await OnUiAsync(() => Find<LibraryItemsList>().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+        await LoadMoreAsync();
         await App.WaitForAsync(() => issues.Items.Count == 108);
 
         await TapViewAsync("Not read");
@@ -287,7 +273,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
         await OnUiAsync(viewer.RemoveSeries);
         await App.WaitForRouteAsync("//comics");
         await ShowsAsync(comics.Items, "Night Owls");
-        lock (Server.Library) Assert.DoesNotContain(Server.Library.Series, o => o.Id == "s1");
+        lock (Library) Assert.DoesNotContain(Library.Series, o => o.Id == "s1");
     }
 
     [Fact]
@@ -297,7 +283,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
         await App.WaitForAsync(() => Cached(viewer, 2));
         var page1 = Path.Combine(AppContext.BaseDirectory, "data", "comics", "i2", "1.png");
         File.WriteAllText(viewer.CurrentPageUrl!, "stale");
-        lock (Server.Library) Server.Library.PageCache[("i2", 1)] = [1, 2, 3];
+        lock (Library) Library.PageCache[("i2", 1)] = [1, 2, 3];
 
         await OnUiAsync(viewer.ClearCache);
         await App.WaitForLineAsync("toast: Done");
@@ -306,16 +292,9 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
 
     #region Helpers
 
-    private async Task<T> PageAsync<T>(string route) where T : Page
-    {
-        await App.WaitForRouteAsync(route);
-        return (T)(await App.InvokeAsync(() => App.CurrentPage))!;
-    }
-
     private async Task<SeriesPageViewModel> ComicsAsync()
     {
-        await App.GoToAsync("//comics");
-        var comics = (await PageAsync<SeriesPage>("//comics")).DefaultViewModel;
+        var comics = (await OpenAsync<SeriesPage>("//comics")).DefaultViewModel;
         await App.WaitForAsync(() => comics.Items.Count > 0);
         return comics;
     }
@@ -336,17 +315,13 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
         return (await PageAsync<ComicViewerPage>("//comics/issues/comicviewer")).DefaultViewModel;
     }
 
-    private Task OnUiAsync(Action action) => App.InvokeAsync(() => { action(); return true; });
-
     private T Find<T>() where T : Element => App.CurrentPage!.GetVisualTreeDescendants().OfType<T>().First();
 
     /// <summary>Taps the filter box's view checkbox with that label.</summary>
     private Task TapViewAsync(string label) => OnUiAsync(() =>
     {
         var box = Find<LibraryFilterBox>().GetVisualTreeDescendants().OfType<CheckBoxExtended>().Single(o => o.Model!.Label == label);
-        var tap = (TapGestureRecognizer)((View)box.Content).GestureRecognizers[0];
-        var sendTapped = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        sendTapped.Invoke(tap, [box, .. sendTapped.GetParameters().Skip(1).Select(_ => (object?)null)]);
+        Tap(((View)box.Content).GestureRecognizers[0], box);
     });
 
     /// <summary>The card the list shows for the item (its shown commands and status messages).</summary>
@@ -368,7 +343,7 @@ public sealed class ComicsTests() : AppTestBase(new ServerFixture()), IAsyncLife
 
     private List<Issue> ServerIssues(string series)
     {
-        lock (Server.Library) return Server.Library.IssuesOf(Server.Library.Series.Single(o => o.Id == series)).ToList();
+        lock (Library) return Library.IssuesOf(Library.Series.Single(o => o.Id == series)).ToList();
     }
 
     private Uri PageUri(ComicViewerPageViewModel viewer, int index) => new(Server.Url + viewer.CurrentIssue!.PagesUrls[index]);

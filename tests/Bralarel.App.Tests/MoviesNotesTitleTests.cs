@@ -1,36 +1,18 @@
 // Movies (list and viewer), notes and the page title (busy, refresh, update) through the real shell
 // against a server replacement of each test's own (the tests mark and remove the sample movies m1,
 // not seen, and m2, seen). Notes n1-n3; the server's update manifest names version 2.0.
-using System.Reflection;
 using Bralarel.App.Pages;
 using Bralarel.App.Services;
-using Bralarel.App.Views;
 using Bralarel.Client;
-using BralarelServer;
 using Cloud.Dralenex.Shared.Maui.Services;
 using Cloud.Dralenex.Shared.Maui.Views;
 using Cloud.Dralenex.Shared.Models;
 using CommunityToolkit.Maui.Views;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Bralarel.App.Tests;
 
-public sealed class MoviesNotesTitleTests() : AppTestBase(new ServerFixture()), IAsyncLifetime
+public sealed class MoviesNotesTitleTests : OwnServerTestBase
 {
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        await Server.InitializeAsync();
-        await StartAsync();
-        await LoginAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await Server.DisposeAsync();
-    }
-
     [Fact]
     public async Task MoviesPageViewsTextPagingMarkingAndRemoval()
     {
@@ -40,7 +22,7 @@ public sealed class MoviesNotesTitleTests() : AppTestBase(new ServerFixture()), 
         var movies = (await OpenAsync<MoviesPage>("//movies")).DefaultViewModel;
         Assert.Equal(["not-seen"], movies.Filter.Views.Where(o => o.IsChecked).Select(o => o.Value));
         await App.WaitForAsync(() => movies.Items.Count == 20);
-        await OnUiAsync(() => App.CurrentPage!.GetVisualTreeDescendants().OfType<LibraryItemsList>().Single().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+        await LoadMoreAsync();
         await App.WaitForAsync(() => movies.Items.Count == 25);
         Assert.DoesNotContain(movies.Items, o => o.Id == "m2");
 
@@ -80,9 +62,7 @@ public sealed class MoviesNotesTitleTests() : AppTestBase(new ServerFixture()), 
         await App.WaitForAsync(() => movies.Items.Count == 1);
         var movie = (Movie)movies.Items[0];
         movies.OpenMovie(movie);
-        await App.WaitForRouteAsync("movieviewer");
-
-        var viewer = (MovieViewerPage)(await App.InvokeAsync(() => App.CurrentPage))!;
+        var viewer = await PageAsync<MovieViewerPage>("movieviewer");
         var source = await App.InvokeAsync(() => viewer.GetVisualTreeDescendants().OfType<MediaElement>().Single().Source?.ToString());
         Assert.Equal(Server.Url + movie.RawStreamUrl, source);
         Assert.True((await new HttpClient().GetAsync(source)).IsSuccessStatusCode);
@@ -96,13 +76,13 @@ public sealed class MoviesNotesTitleTests() : AppTestBase(new ServerFixture()), 
     [Fact]
     public async Task NotesPageListsNotesAddPopUpAndOpensNote()
     {
-        var notes = (await OpenAsync<NotesPage>("//notes")).DefaultViewModel;
+        var page = await OpenAsync<NotesPage>("//notes");
+        var notes = page.DefaultViewModel;
         var list = await App.InvokeAsync(() => App.CurrentPage!.GetVisualTreeDescendants().OfType<CollectionView>().Single());
         await App.WaitForAsync(() => notes.Items.Count == 3);
         Assert.Same(notes.Items, list.ItemsSource);
         Assert.Equal(["Ideas", "Reading plan", "Shopping list"], notes.Items.Select(o => o.Title));
 
-        var page = (NotesPage)(await App.InvokeAsync(() => App.CurrentPage))!;
         bool PopUp() => page.FindByName<Border>("AddItemPopUp").IsVisible && !page.FindByName<Button>("AddButton").IsVisible;
         await OnUiAsync(() => page.FindByName<Button>("AddButton").Command.Execute(null));
         Assert.True(await App.InvokeAsync(PopUp));
@@ -145,18 +125,6 @@ public sealed class MoviesNotesTitleTests() : AppTestBase(new ServerFixture()), 
         File.Delete(package);
     }
 
-    private Library Library => ((WebApplication)typeof(ServerFixture).GetField("_server", BindingFlags.Instance | BindingFlags.NonPublic)!
-        .GetValue(Server)!).Services.GetRequiredService<Library>();
-
     private async Task<Movie?> ServerMovieAsync(string id) =>
         (await new MovieLibraryClient(Server.Url, new HttpClient()) { ApiKey = Get<GlobalStateService>().ApiKey }.ContentItemsListAsync(id: id)).CurrentPage.SingleOrDefault();
-
-    private async Task<TPage> OpenAsync<TPage>(string route) where TPage : Page
-    {
-        await App.GoToAsync(route);
-        await App.WaitForRouteAsync(route);
-        return (TPage)(await App.InvokeAsync(() => App.CurrentPage))!;
-    }
-
-    private Task OnUiAsync(Action action) => App.InvokeAsync(() => { action(); return true; });
 }

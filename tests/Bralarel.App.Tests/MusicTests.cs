@@ -7,24 +7,16 @@ using Bralarel.App.Pages;
 using Bralarel.App.Services;
 using Bralarel.App.Views;
 using Bralarel.Client;
-using Cloud.Dralenex.Shared.Maui.Services;
 using Windows.Media.Playback;
 
 namespace Bralarel.App.Tests;
 
-public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifetime
+public sealed class MusicTests : OwnServerTestBase
 {
-    async Task IAsyncLifetime.InitializeAsync()
-    {
-        await Server.InitializeAsync();
-        await StartAsync();
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
+    public override async Task DisposeAsync()
     {
         await OnUiAsync(() => Get<IMusicPlayer>().Stop());
-        await DisposeAsync();
-        await Server.DisposeAsync();
+        await base.DisposeAsync();
     }
 
     [Fact]
@@ -45,7 +37,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         await App.WaitForAsync(() => Ids(music) == "t2");
 
         await StartAsync();
-        music = await OpenMusicAsync(login: false);
+        music = await OpenMusicAsync();
         Assert.Equal(["exclude-low-rated", "only-high-rated"], music.Filter.Views.Where(o => o.IsChecked).Select(o => o.Value));
         Assert.Equal("t2", Ids(music));
     }
@@ -114,7 +106,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         Assert.Equal(0.4, Player.Volume);
 
         await StartAsync();
-        music = await OpenMusicAsync(login: false);
+        music = await OpenMusicAsync();
         Assert.Equal((0.4, 0.4), (music.Volume, Player.Volume));
     }
 
@@ -190,9 +182,8 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task LyricsOpenOnGeniusAndInTheViewerAsLabelsKeepingTheFontSize()
     {
-        await LoginAsync();
         await Client.SetGeniusLyricsIdAsync("t1", 501);
-        var music = await OpenMusicAsync(login: false);
+        var music = await OpenMusicAsync();
         Assert.False(await App.InvokeAsync(() => Button(music.OpenOnGeniusLyricsCommand, "t2").IsVisible));
 
         await ClickAsync(music.OpenOnGeniusLyricsCommand, "t1");
@@ -234,7 +225,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task SetPlaylistMergesAroundTheCurrentTrack()
     {
-        var player = await PlayerAsync();
+        var player = Get<IMusicPlayer>();
         var (last, changes) = (0, 0);
         player.LastTrackReached += (_, _) => last++;
         player.CurrentTrackChanged += (_, _) => changes++;
@@ -259,7 +250,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task ReplaceAndRemoveOfThePlayingTrackWaitUntilPlaybackLeavesIt()
     {
-        var player = await PlayerAsync();
+        var player = Get<IMusicPlayer>();
         await OnUiAsync(() => { player.SetPlaylist([Item("a"), Item("b"), Item("c")]); player.PlayItem("a"); player.Pause(); });
 
         await OnUiAsync(() => { player.Replace("a", Item("A")); player.Replace("c", Item("C")); player.Remove("b"); player.Remove("a"); });
@@ -276,7 +267,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task LastTrackReachedWhenPlaybackMovesOnToTheLastTrack()
     {
-        var player = await PlayerAsync();
+        var player = Get<IMusicPlayer>();
         string? reached = null;
         player.LastTrackReached += (_, _) => reached ??= IdOf(List.CurrentItem);
         await OnUiAsync(() => { player.SetPlaylist([Item("a"), Item("b")]); player.PlayItem("a"); });
@@ -288,7 +279,7 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     [Fact]
     public async Task FailedItemsAreSkippedUntilEveryItemFailedInARow()
     {
-        var player = await PlayerAsync();
+        var player = Get<IMusicPlayer>();
         var failures = 0;
         List.ItemFailed += (_, _) => Interlocked.Increment(ref failures);
         await OnUiAsync(() => { player.SetPlaylist([Item("x", "none"), Item("y", "none")]); player.PlayItem("x"); });
@@ -301,20 +292,12 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         Assert.Equal(4, failures);
     }
 
-    private async Task<MusicPageViewModel> OpenMusicAsync(bool login = true)
+    private async Task<MusicPageViewModel> OpenMusicAsync()
     {
-        if (login) await LoginAsync();
-        await App.GoToAsync("//music");
-        var music = await App.InvokeAsync(() => ((MusicPage)Page).DefaultViewModel);
+        var music = (await OpenAsync<MusicPage>("//music")).DefaultViewModel;
         await App.WaitForAsync(() => music.Tracks != null && music.Filter.Tags.Count > 0);
         await SettledAsync();
         return music;
-    }
-
-    private async Task<IMusicPlayer> PlayerAsync()
-    {
-        await LoginAsync();
-        return Get<IMusicPlayer>();
     }
 
     /// <summary>A player item with the given id that streams the given track from the server.</summary>
@@ -352,10 +335,6 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
         Tap(label.FormattedText.Spans.Single(o => o.Text == text).GestureRecognizers[0], label);
     });
 
-    /// <summary>What the platform does on a tap (SendTapped is internal).</summary>
-    private static void Tap(IGestureRecognizer tap, View view) =>
-        typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [view, null]);
-
     /// <summary>Waits for the lyrics viewer to show its lines in that font size.</summary>
     private async Task<List<Label>> LyricsAsync(double fontSize)
     {
@@ -379,12 +358,4 @@ public sealed class MusicTests() : AppTestBase(new ServerFixture()), IAsyncLifet
     private MediaPlayer Player => Field<MediaPlayer>("_player");
 
     private T Field<T>(string name) => (T)typeof(MusicPlayer).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(Get<IMusicPlayer>())!;
-
-    private Task OnUiAsync(Action action) => App.InvokeAsync(() => { action(); return true; });
-
-    private async Task SettledAsync()
-    {
-        await Task.Delay(300);
-        await App.WaitForAsync(() => !Get<IsWorkingService>().IsWorkingSubject.Value);
-    }
 }
