@@ -20,6 +20,7 @@ public partial class BaseItem : BaseModel
     [JsonPropertyName("previewImageUrl")] public string? PreviewImageUrl { get; set; }
     [JsonPropertyName("year")] public int? Year { get; set; }
     [JsonPropertyName("progressPercent")] public double ProgressPercent { get; set; }
+    [JsonPropertyName("progressFormatted")] public string? ProgressFormatted { get; set; }
 }
 
 public partial class ContentItem : BaseItem
@@ -34,7 +35,6 @@ public partial class ContentItem : BaseItem
 public partial class ContentItemPageable : ContentItem
 {
     [JsonPropertyName("length")] public long Length { get; set; }
-    [JsonPropertyName("progressFormatted")] public string? ProgressFormatted { get; set; }
 }
 
 public partial class Book : ContentItemPageable

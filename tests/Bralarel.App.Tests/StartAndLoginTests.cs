@@ -76,7 +76,7 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
         var home = (HomePage)(await App.InvokeAsync(() => App.CurrentPage))!;
         await App.WaitForAsync(() => home.DefaultViewModel.Statistics.Count > 0);
         Assert.Equal("Comics", home.DefaultViewModel.Statistics[0].LibraryName);
-        Assert.NotEmpty(home.DefaultViewModel.Statistics[0].Recent);
+        Assert.All(home.DefaultViewModel.Statistics[0].Recent!, o => Assert.NotNull(o.ProgressFormatted));
 
         var header = await App.InvokeAsync(() => ((Element)App.Shell.FlyoutHeader).GetVisualTreeDescendants().OfType<ProfileDisplay>().Single());
         await App.WaitForAsync(() => header.GetVisualTreeDescendants().OfType<Label>().Single().Text == profile.DisplayName);
