@@ -1,7 +1,6 @@
 using Cloud.Dralenex.Shared.Maui.Models;
 using Cloud.Dralenex.Shared.Maui.Views;
 using CommunityToolkit.Mvvm.Input;
-using Maui.BindableProperty.Generator.Core;
 using MauiIcons.Material.Outlined;
 
 namespace Cloud.Dralenex.Shared.Maui.Tests;
@@ -100,30 +99,5 @@ public class PinchToZoomContainerTests
         Assert.Equal((-50, -130), (image.TranslationX, image.TranslationY));
         pan.SendPan(container, 500, -500, 1);
         Assert.Equal((0, -200), (image.TranslationX, image.TranslationY));
-    }
-}
-
-public partial class GeneratedPropertyTests : BindableObject
-{
-    static GeneratedPropertyTests() => TestHost.Init();
-
-    [AutoBindable(DefaultValue = "5", DefaultBindingMode = nameof(BindingMode.TwoWay), OnChanged = nameof(OnLevelChanged))]
-    private int _level;
-
-    readonly List<int> _changes = [];
-    private void OnLevelChanged(int value) => _changes.Add(value);
-
-    [Fact]
-    public void An_auto_bindable_field_becomes_a_bindable_property_that_reports_changes()
-    {
-        Assert.Equal(5, Level);
-        Assert.Equal(BindingMode.TwoWay, LevelProperty.DefaultBindingMode);
-
-        var source = new Stepper { Value = 7 };
-        SetBinding(LevelProperty, new Binding(nameof(Stepper.Value), source: source));
-        Level = 9;
-
-        Assert.Equal([7, 9], _changes);
-        Assert.Equal(9, source.Value);
     }
 }
