@@ -41,7 +41,7 @@ public sealed class BooksTests : OwnServerTestBase
         await OnUiAsync(() => { books.Filter.Tags[0].IsChecked = true; books.FilterChanged(); });
         await SettledAsync();
         Assert.Equal("b1", Assert.Single(books.Items).Id);
-        await OnUiAsync(() => { books.Filter.Text = "storm"; books.FilterChanged(); });
+        await OnUiAsync(() => books.Filter.Text = "storm");
         await SettledAsync();
         Assert.Empty(books.Items);
 

@@ -19,9 +19,8 @@ internal partial class LibraryFilterBox : Microsoft.Maui.Controls.ContentView
         if (sender is not Microsoft.Maui.Controls.Button b)
             return;
         // Assumes Filter is set; with no model bound, clicking an initial throws. The search bar
-        // is bound to Filter.Text, so its own TextChanged handler raises the change again.
+        // is bound to Filter.Text, so its own TextChanged handler raises the change.
         Filter.Text = b.Text;
-        RaiseFilterChanged();
     }
 
     private void SearchBar_TextChanged(object sender, Microsoft.Maui.Controls.TextChangedEventArgs e)
