@@ -185,6 +185,8 @@ public sealed class ComicsTests : OwnServerTestBase
         Assert.Empty((await CardAsync(issues.Commands, issues.Items[0])).StatusMessages);
         var card = await CardAsync(issues.Commands, issues.Items[1]);
         Assert.Equal(["Suggested action: rename the file to 'Night Owls 002 (2015).cbz'"], card.StatusMessages);
+        var display = await App.InvokeAsync(() => new LibraryItemDisplay { BindingContext = issues.Items[1], Item = issues.Items[1], Commands = issues.Commands });
+        Assert.Contains(card.StatusMessages[0], await App.InvokeAsync(() => display.GetVisualTreeDescendants().OfType<Label>().Select(o => o.Text).ToList()));
 
         await ClickAsync(issues.Commands, issues.Items[1], card.StatusMessages[0]);
         await App.WaitForAsync(() => !((Issue)issues.Items[1]).PotentiallyMisplaced);
