@@ -21,12 +21,11 @@ public partial class ClientBase
     });
 
     private readonly HttpClient _httpClient;
-
-    public string BaseUrl { get; set; }
+    private readonly string _baseUrl;
 
     protected ClientBase(string baseUrl, HttpClient httpClient)
     {
-        BaseUrl = baseUrl;
+        _baseUrl = baseUrl;
         _httpClient = httpClient;
     }
 
@@ -41,14 +40,14 @@ public partial class ClientBase
     protected static string Id(string id) => System.Uri.EscapeDataString(id);
 
     /// <summary>
-    /// Sends one request to BaseUrl + path. T is read from the JSON body; a FileResponse keeps the
+    /// Sends one request to the base URL + path. T is read from the JSON body; a FileResponse keeps the
     /// answer open as a stream; object reads nothing (calls that answer no content).
     /// </summary>
     protected async Task<T> SendAsync<T>(HttpMethod method, string path, object? body = null, CancellationToken cancellationToken = default)
     {
         var request = await CreateHttpRequestMessageAsync(cancellationToken).ConfigureAwait(false);
         request.Method = method;
-        request.RequestUri = new System.Uri(BaseUrl.TrimEnd('/') + "/" + path, System.UriKind.RelativeOrAbsolute);
+        request.RequestUri = new System.Uri(_baseUrl.TrimEnd('/') + "/" + path, System.UriKind.RelativeOrAbsolute);
         if (body != null)
         {
             request.Content = JsonContent.Create(body, body.GetType(), options: _settings.Value);
@@ -65,9 +64,7 @@ public partial class ClientBase
 
         if (typeof(T) == typeof(FileResponse))
         {
-            var headers = response.Headers.Concat(response.Content.Headers).ToDictionary(o => o.Key, o => o.Value);
-            var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
-            return (T)(object)new FileResponse(status, headers, stream, null, response);
+            return (T)(object)new FileResponse(await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false), response);
         }
 
         using (response)

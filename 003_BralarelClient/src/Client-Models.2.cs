@@ -10,7 +10,6 @@ using System.Text.Json.Serialization;
 public partial class BaseModel
 {
     [JsonPropertyName("id")] public string? Id { get; set; }
-    [JsonPropertyName("createdAt")] public System.DateTimeOffset? CreatedAt { get; set; }
     [JsonPropertyName("updatedAt")] public System.DateTimeOffset? UpdatedAt { get; set; }
 }
 
@@ -40,8 +39,6 @@ public partial class ContentItemPageable : ContentItem
 public partial class Book : ContentItemPageable
 {
     [JsonPropertyName("authors")] public List<string>? Authors { get; set; }
-    [JsonPropertyName("language")] public string? Language { get; set; }
-    [JsonPropertyName("downloadUrl")] public string? DownloadUrl { get; set; }
     [JsonPropertyName("toDevices")] public List<string>? ToDevices { get; set; }
 }
 
@@ -60,8 +57,6 @@ public partial class BaseNote : BaseModel
 public partial class BaseItemLibraryStatistics
 {
     [JsonPropertyName("libraryName")] public string? LibraryName { get; set; }
-    [JsonPropertyName("containerItemsCount")] public long ContainerItemsCount { get; set; }
-    [JsonPropertyName("contentItemsCount")] public long ContentItemsCount { get; set; }
     [JsonPropertyName("recent")] public List<BaseItem>? Recent { get; set; }
 }
 
@@ -81,93 +76,28 @@ public partial class ApiKey
 {
     [JsonPropertyName("key")] public string? Key { get; set; }
     [JsonPropertyName("displayName")] public string? DisplayName { get; set; }
-    [JsonPropertyName("createdAt")] public System.DateTimeOffset? CreatedAt { get; set; }
 }
 
-public partial class Session
-{
-    [JsonPropertyName("key")] public string? Key { get; set; }
-    [JsonPropertyName("expiresAt")] public System.DateTimeOffset? ExpiresAt { get; set; }
-}
-
-public partial class PlayList : BaseModel
-{
-    [JsonPropertyName("name")] public string? Name { get; set; }
-    [JsonPropertyName("trackIds")] public List<string>? TrackIds { get; set; }
-}
-
-public partial class LinkedIdentity
-{
-    [JsonPropertyName("provider")] public string? Provider { get; set; }
-    [JsonPropertyName("subject")] public string? Subject { get; set; }
-}
-
-public partial class RsaKey
-{
-    [JsonPropertyName("displayName")] public string? DisplayName { get; set; }
-    [JsonPropertyName("publicKey")] public string? PublicKey { get; set; }
-}
-
-public partial class Subtitle
-{
-    [JsonPropertyName("language")] public string? Language { get; set; }
-    [JsonPropertyName("fileName")] public string? FileName { get; set; }
-}
-
-public partial class ContentItemProfileRelation
-{
-    [JsonPropertyName("profileId")] public string? ProfileId { get; set; }
-    [JsonPropertyName("progress")] public long Progress { get; set; }
-}
-
-public partial class StreamingConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-    [JsonPropertyName("maxBitRate")] public int MaxBitRate { get; set; }
-}
-
-public partial class OAuthClientConfig
-{
-    [JsonPropertyName("clientId")] public string? ClientId { get; set; }
-}
-
-public partial class ComicVineConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
-
-public partial class TmdbConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
-
-public partial class PushbulletConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
-
-public partial class WebShareConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
-
-public partial class GeniusLyricsConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
-
-public partial class OpenLibraryConfig
-{
-    [JsonPropertyName("enabled")] public bool Enabled { get; set; }
-}
+// Types the given models name; nothing here reads their fields.
+public partial class Session { }
+public partial class PlayList { }
+public partial class LinkedIdentity { }
+public partial class RsaKey { }
+public partial class Subtitle { }
+public partial class ContentItemProfileRelation { }
+public partial class StreamingConfig { }
+public partial class OAuthClientConfig { }
+public partial class ComicVineConfig { }
+public partial class TmdbConfig { }
+public partial class PushbulletConfig { }
+public partial class WebShareConfig { }
+public partial class GeniusLyricsConfig { }
+public partial class OpenLibraryConfig { }
 
 public enum ContainerTypes
 {
     Unknown = 0,
     Mp4 = 1,
-    Mkv = 2,
-    WebM = 3,
-    Mp3 = 4,
     Wav = 5,
 }
 
@@ -198,39 +128,30 @@ public partial class LoginRequest
 
 public partial class FileResponse : System.IDisposable
 {
-    private readonly System.IDisposable? _client;
-    private readonly System.IDisposable? _response;
+    private readonly System.IDisposable _response;
 
-    public int StatusCode { get; }
-    public IReadOnlyDictionary<string, IEnumerable<string>> Headers { get; }
     public System.IO.Stream Stream { get; }
 
-    public FileResponse(int statusCode, IReadOnlyDictionary<string, IEnumerable<string>> headers, System.IO.Stream stream, System.IDisposable? client, System.IDisposable? response)
+    public FileResponse(System.IO.Stream stream, System.IDisposable response)
     {
-        StatusCode = statusCode;
-        Headers = headers;
         Stream = stream;
-        _client = client;
         _response = response;
     }
 
     public void Dispose()
     {
         Stream.Dispose();
-        _response?.Dispose();
-        _client?.Dispose();
+        _response.Dispose();
     }
 }
 
 public partial class ApiException : System.Exception
 {
     public int StatusCode { get; }
-    public string? Response { get; }
 
-    public ApiException(string message, int statusCode, string? response, System.Exception? innerException = null)
-        : base($"{message}\n\nStatus: {statusCode}\nResponse: \n{response}", innerException)
+    public ApiException(string message, int statusCode, string? response)
+        : base($"{message}\n\nStatus: {statusCode}\nResponse: \n{response}")
     {
         StatusCode = statusCode;
-        Response = response;
     }
 }

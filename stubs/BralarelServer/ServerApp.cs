@@ -35,11 +35,11 @@ public static class ServerApp
         var app = builder.Build();
         app.UseWebSockets();
 
-        // A malformed or unknown filter (view, order, number) is the caller's fault.
+        // An unknown view is the caller's fault.
         app.Use(async (context, next) =>
         {
             try { await next(); }
-            catch (Exception ex) when (ex is ArgumentException or FormatException && !context.Response.HasStarted)
+            catch (ArgumentException ex) when (!context.Response.HasStarted)
             {
                 context.Response.StatusCode = 400;
                 await context.Response.WriteAsync(ex.Message);
@@ -90,7 +90,7 @@ public static class ServerApp
 
         IResult Media(string path, string contentType) => File.Exists(path) ? Results.File(path, contentType, enableRangeProcessing: true) : Results.NotFound();
 
-        string MediaType(string fileName) => Path.GetExtension(fileName) switch { ".mp4" => "video/mp4", ".wav" => "audio/wav", ".mp3" => "audio/mpeg", _ => "application/octet-stream" };
+        string MediaType(string fileName) => Path.GetExtension(fileName) switch { ".mp4" => "video/mp4", ".wav" => "audio/wav", _ => "application/octet-stream" };
 
         #region Login, profile, configuration, common
 
@@ -101,7 +101,6 @@ public static class ServerApp
                 if (request.Username != lib.User.Username || request.Password != lib.User.Password) return Results.Unauthorized();
                 var key = Library.NewKey();
                 lib.SessionKeys.Add(key);
-                lib.Profile.Session = new Session { Key = key, ExpiresAt = DateTimeOffset.UtcNow.AddDays(request.RememberMe ? 30 : 1) };
                 return Json(key);
             }
         });
@@ -114,14 +113,14 @@ public static class ServerApp
             {
                 if (string.IsNullOrEmpty(apiKey.Key)) return Results.BadRequest("The key is missing.");
                 if (lib.Profile.ApiKeys!.Any(o => o.Key == apiKey.Key)) return Results.Conflict("The key exists.");
-                lib.Profile.ApiKeys!.Add(new ApiKey { Key = apiKey.Key, DisplayName = apiKey.DisplayName, CreatedAt = DateTimeOffset.UtcNow });
+                lib.Profile.ApiKeys!.Add(new ApiKey { Key = apiKey.Key, DisplayName = apiKey.DisplayName });
                 return Results.NoContent();
             }
         });
 
         app.MapGet("/api/configuration", () => { lock (lib) return Json(lib.Configuration); });
 
-        app.MapGet("/api/common/avatarimage/{avatar}/{size}", (string avatar, string size) =>
+        app.MapGet("/api/common/avatarimage/{avatar}/{size}", (string avatar) =>
             avatar == lib.Profile.Avatar ? Media(lib.DataFile("images", avatar + ".png"), "image/png") : Results.NotFound());
 
         app.MapGet("/api/common/images/{name}", (string name) => Media(lib.DataFile("images", name), "image/png"));
@@ -132,9 +131,9 @@ public static class ServerApp
 
         void MapContentItems<T, TPage>(string library, List<T> items, Func<T, string, T> present) where T : ContentItem where TPage : Pageable<T>, new()
         {
-            app.MapGet($"/api/{library}/contentitems", (int? skip, int? take, string? text, HttpContext context) =>
+            app.MapGet($"/api/{library}/contentitems", (int? skip, int? take, string? text, string? views, string? tags, string? id, string? seriesId, HttpContext context) =>
             {
-                lock (lib) return Json(Library.Page<TPage, T>(lib.FilterContent(items, context.Request.Query), text, skip, take, o => present(o, Auth(context))));
+                lock (lib) return Json(Library.Page<TPage, T>(lib.FilterContent(items, views, tags, id, seriesId), text, skip, take, o => present(o, Auth(context))));
             });
             app.MapPost($"/api/{library}/contentitems/{{id}}/markas", (string id, bool read) => Change(items, id, o => { lib.MarkAs(o, read); return null; }));
             app.MapDelete($"/api/{library}/contentitems/{{id}}", (string id) => Change(items, id, o => { items.Remove(o); return null; }));
@@ -155,8 +154,6 @@ public static class ServerApp
                 return Json(new BaseItemLibraryStatistics
                 {
                     LibraryName = "ui.comics",
-                    ContainerItemsCount = lib.Series.Count,
-                    ContentItemsCount = lib.Issues.Count,
                     Recent = lib.Issues.Where(o => o.Progress > 0).OrderByDescending(o => o.UpdatedAt ?? DateTimeOffset.MinValue)
                         .Take(5).Select(o => (BaseItem)lib.Present(o, Auth(context))).ToList()
                 });
@@ -191,8 +188,6 @@ public static class ServerApp
             if (lib.ComicVine.FirstOrDefault(o => o.Id == comicVineId) is not ComicVineVolume volume) return Results.NotFound();
             series.ComicVineId = volume.Id;
             series.ComicVinePageUrl = volume.SiteUrl;
-            series.ComicVineIssueCount = volume.IssueCount;
-            series.Scraped = true;
             lib.Touch(series);
             return null;
         }));

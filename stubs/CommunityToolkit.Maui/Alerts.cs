@@ -5,35 +5,24 @@ using CommunityToolkit.Maui.Core;
 namespace CommunityToolkit.Maui.Core
 {
     public enum ToastDuration { Short, Long }
-
-    public interface IToast
-    {
-        string Text { get; }
-        Task Show(CancellationToken token = default);
-    }
 }
 
 namespace CommunityToolkit.Maui.Alerts
 {
-    public class Toast : IToast
+    public class Toast(string text)
     {
-        public string Text { get; init; } = string.Empty;
-        public ToastDuration Duration { get; init; }
-        public double TextSize { get; init; }
+        public static Toast Make(string message, ToastDuration duration, double textSize) => new(message);
 
-        public static IToast Make(string message, ToastDuration duration = ToastDuration.Short, double textSize = 14)
-            => new Toast { Text = message, Duration = duration, TextSize = textSize };
-
-        public Task Show(CancellationToken token = default)
+        public Task Show()
         {
-            Console.WriteLine($"toast: {Text}");
+            Console.WriteLine($"toast: {text}");
             return Task.CompletedTask;
         }
     }
 
     public static class SnackbarVisualElementExtensions
     {
-        public static Task DisplaySnackbar(this VisualElement? visualElement, string message, Action? action = null, string actionButtonText = "OK", TimeSpan? duration = null, CancellationToken token = default)
+        public static Task DisplaySnackbar(this VisualElement? visualElement, string message)
         {
             Console.WriteLine($"snackbar: {message}");
             return Task.CompletedTask;

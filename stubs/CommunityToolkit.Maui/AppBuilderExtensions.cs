@@ -7,8 +7,8 @@ namespace CommunityToolkit.Maui;
 
 public class Options
 {
-    public static bool ShouldEnableSnackbarOnWindows { get; private set; }
-    public void SetShouldEnableSnackbarOnWindows(bool value) => ShouldEnableSnackbarOnWindows = value;
+    /// <summary>The snackbar is printed on every platform here, so this changes nothing.</summary>
+    public void SetShouldEnableSnackbarOnWindows(bool value) { }
 }
 
 public static class AppBuilderExtensions

@@ -9,11 +9,9 @@ public class EventToCommandBehavior : Behavior<VisualElement>
 {
     public static readonly BindableProperty EventNameProperty = BindableProperty.Create(nameof(EventName), typeof(string), typeof(EventToCommandBehavior));
     public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(EventToCommandBehavior));
-    public static readonly BindableProperty CommandParameterProperty = BindableProperty.Create(nameof(CommandParameter), typeof(object), typeof(EventToCommandBehavior));
 
     public string? EventName { get => (string?)GetValue(EventNameProperty); set => SetValue(EventNameProperty, value); }
     public ICommand? Command { get => (ICommand?)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
-    public object? CommandParameter { get => GetValue(CommandParameterProperty); set => SetValue(CommandParameterProperty, value); }
 
     EventInfo? _event;
     Delegate? _handler;
@@ -33,7 +31,7 @@ public class EventToCommandBehavior : Behavior<VisualElement>
         base.OnDetachingFrom(bindable);
     }
 
-    protected virtual object? ResolveParameter(object? eventArgs) => CommandParameter;
+    protected virtual object? ResolveParameter(object? eventArgs) => null;
 
     void OnTriggerHandled(object? sender, object? eventArgs)
     {
@@ -43,8 +41,8 @@ public class EventToCommandBehavior : Behavior<VisualElement>
     }
 }
 
-/// <summary>Passes the event's arguments as the parameter when no CommandParameter is set.</summary>
+/// <summary>Passes the event's arguments as the parameter.</summary>
 public class EventToCommandBehavior<TType> : EventToCommandBehavior
 {
-    protected override object? ResolveParameter(object? eventArgs) => CommandParameter ?? (eventArgs is TType args ? args : default);
+    protected override object? ResolveParameter(object? eventArgs) => eventArgs is TType args ? args : default;
 }

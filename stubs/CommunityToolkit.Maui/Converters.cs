@@ -4,12 +4,11 @@ using System.Globalization;
 
 namespace CommunityToolkit.Maui.Converters;
 
-public abstract class BaseConverter : IValueConverter, IMarkupExtension<IValueConverter>
+public abstract class BaseConverter : IValueConverter, IMarkupExtension
 {
     public abstract object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture);
-    public virtual object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
-    public IValueConverter ProvideValue(IServiceProvider serviceProvider) => this;
-    object IMarkupExtension.ProvideValue(IServiceProvider serviceProvider) => this;
+    public object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => throw new NotSupportedException();
+    public object ProvideValue(IServiceProvider serviceProvider) => this;
 }
 
 public class IsNullConverter : BaseConverter
@@ -25,13 +24,12 @@ public class IsNotNullConverter : BaseConverter
 public class InvertedBoolConverter : BaseConverter
 {
     public override object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
-    public override object? ConvertBack(object? value, Type targetType, object? parameter, CultureInfo culture) => value is not true;
 }
 
 /// <summary>Compares the value with ComparingValue and yields TrueObject or FalseObject.</summary>
 public class CompareConverter : BaseConverter
 {
-    public enum OperatorType { NotEqual, Smaller, SmallerOrEqual, Equal, Greater, GreaterOrEqual }
+    public enum OperatorType { SmallerOrEqual, GreaterOrEqual }
 
     public IComparable? ComparingValue { get; set; }
     public OperatorType ComparisonOperator { get; set; }
@@ -42,15 +40,6 @@ public class CompareConverter : BaseConverter
     {
         if (value is not IComparable comparable) return FalseObject;
         var result = comparable.CompareTo(ComparingValue);
-        var isTrue = ComparisonOperator switch
-        {
-            OperatorType.NotEqual => result != 0,
-            OperatorType.Smaller => result < 0,
-            OperatorType.SmallerOrEqual => result <= 0,
-            OperatorType.Equal => result == 0,
-            OperatorType.Greater => result > 0,
-            _ => result >= 0,
-        };
-        return isTrue ? TrueObject : FalseObject;
+        return (ComparisonOperator == OperatorType.SmallerOrEqual ? result <= 0 : result >= 0) ? TrueObject : FalseObject;
     }
 }

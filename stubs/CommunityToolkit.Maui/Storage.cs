@@ -7,10 +7,7 @@ public interface IFileSaver
     Task<FileSaverResult> SaveAsync(string fileName, Stream stream, CancellationToken cancellationToken = default);
 }
 
-public record FileSaverResult(string? FilePath, Exception? Exception)
-{
-    public bool IsSuccessful => Exception is null;
-}
+public record FileSaverResult(bool IsSuccessful);
 
 public sealed class FileSaver : IFileSaver
 {
@@ -27,11 +24,11 @@ public sealed class FileSaver : IFileSaver
             var path = Path.Combine(Folder, Path.GetFileName(fileName));
             await using var file = File.Create(path);
             await stream.CopyToAsync(file, cancellationToken);
-            return new FileSaverResult(path, null);
+            return new FileSaverResult(true);
         }
-        catch (Exception ex)
+        catch
         {
-            return new FileSaverResult(null, ex);
+            return new FileSaverResult(false);
         }
     }
 }

@@ -269,20 +269,10 @@ public sealed class HeadlessApp : IAsyncDisposable
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
-            switch (args?[1])
+            if (args?[1] is AlertArguments alert)
             {
-                case AlertArguments alert:
-                    _app.Report($"[alert] {alert.Title}: {alert.Message} -> {(_app.AlertAnswer ? alert.Accept : alert.Cancel)}");
-                    alert.SetResult(_app.AlertAnswer);
-                    break;
-                case ActionSheetArguments sheet:
-                    _app.Report($"[action sheet] {sheet.Title} -> {sheet.Cancel}");
-                    sheet.SetResult(sheet.Cancel);
-                    break;
-                case PromptArguments prompt:
-                    _app.Report($"[prompt] {prompt.Title} -> {prompt.Cancel}");
-                    prompt.SetResult(null);
-                    break;
+                _app.Report($"[alert] {alert.Title}: {alert.Message} -> {(_app.AlertAnswer ? alert.Accept : alert.Cancel)}");
+                alert.SetResult(_app.AlertAnswer);
             }
 
             return null;

@@ -23,7 +23,7 @@ namespace Maui.BindableProperty.Generator.Core
         public string DefaultValue { get; set; }
         /// <summary>A member name of BindingMode.</summary>
         public string DefaultBindingMode { get; set; }
-        /// <summary>The method called with the new value (or none, or old and new).</summary>
+        /// <summary>The method called with the new value.</summary>
         public string OnChanged { get; set; }
     }
 }
@@ -48,7 +48,7 @@ namespace Maui.BindableProperty.Generator.Core
                 foreach (var f in group) sb.Append(f.Code);
                 sb.Append("}\n");
                 if (first.Namespace.Length > 0) sb.Append("}\n");
-                spc.AddSource(first.ClassKey.Replace('<', '_').Replace('>', '_') + ".AutoBindable.g.cs", sb.ToString());
+                spc.AddSource(first.ClassKey + ".AutoBindable.g.cs", sb.ToString());
             }
         });
     }
@@ -78,16 +78,7 @@ namespace Maui.BindableProperty.Generator.Core
         var sb = new StringBuilder();
         sb.Append($"    public static readonly global::Microsoft.Maui.Controls.BindableProperty {name}Property = global::Microsoft.Maui.Controls.BindableProperty.Create(\"{name}\", typeof({plainType}), typeof({ownerType}), ({type})({defaultValue}), global::Microsoft.Maui.Controls.BindingMode.{mode}");
         if (onChanged != null)
-        {
-            var method = owner.GetMembers(onChanged).OfType<IMethodSymbol>().FirstOrDefault();
-            var args = (method?.Parameters.Length ?? 1) switch
-            {
-                0 => "",
-                1 => $"({type})newValue!",
-                _ => $"({type})oldValue!, ({type})newValue!",
-            };
-            sb.Append($", propertyChanged: static (bindable, oldValue, newValue) => (({ownerType})bindable).{onChanged}({args})");
-        }
+            sb.Append($", propertyChanged: static (bindable, oldValue, newValue) => (({ownerType})bindable).{onChanged}(({type})newValue!)");
         sb.Append(");\n");
         sb.Append($"    public {type} {name}\n    {{\n        get => ({type})GetValue({name}Property)!;\n        set => SetValue({name}Property, value);\n    }}\n");
 

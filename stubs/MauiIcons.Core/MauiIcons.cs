@@ -2,19 +2,16 @@
 // UseMauiIconsCore. A glyph is the icon's number in the Unicode private use area (U+E000 + value).
 using System.Globalization;
 
-[assembly: XmlnsDefinition("http://www.aathifmahir.com/dotnet/2022/maui/icons", "MauiIcons.Core")]
-
 namespace MauiIcons.Core;
 
 public sealed class MauiIconsBuilder
 {
     public static double DefaultIconSize { get; private set; } = 30;
-    public static bool DefaultFontOverride { get; private set; }
-    public static bool DefaultIconAutoScaling { get; private set; }
 
     public MauiIconsBuilder SetDefaultIconSize(double size) { DefaultIconSize = size; return this; }
-    public MauiIconsBuilder SetDefaultFontOverride(bool value) { DefaultFontOverride = value; return this; }
-    public MauiIconsBuilder SetDefaultIconAutoScaling(bool value) { DefaultIconAutoScaling = value; return this; }
+    // Font override and auto scaling concern the device's rendering only.
+    public MauiIconsBuilder SetDefaultFontOverride(bool value) => this;
+    public MauiIconsBuilder SetDefaultIconAutoScaling(bool value) => this;
 }
 
 public static class MauiIconsCoreBuilderExtensions
@@ -29,15 +26,13 @@ public static class MauiIconsCoreBuilderExtensions
 public class MauiIcon
 {
     public Enum? Icon { get; set; }
-    public Color? IconColor { get; set; }
-    public double IconSize { get; set; } = MauiIconsBuilder.DefaultIconSize;
 
     public static string Glyph(Enum icon) => char.ConvertFromUtf32(0xE000 + Convert.ToInt32(icon, CultureInfo.InvariantCulture));
 
     public static FontImageSource ToImageSource(Enum icon, Color? color, double size)
         => new() { Glyph = Glyph(icon), FontFamily = icon.GetType().Name, Color = color, Size = size };
 
-    public static explicit operator FontImageSource(MauiIcon icon) => ToImageSource(icon.Icon!, icon.IconColor, icon.IconSize);
+    public static explicit operator FontImageSource(MauiIcon icon) => ToImageSource(icon.Icon!, null, MauiIconsBuilder.DefaultIconSize);
 }
 
 /// <summary>
@@ -47,11 +42,10 @@ public class MauiIcon
 public abstract class BaseIconExtension<TEnum> : BindableObject, IMarkupExtension<BindingBase> where TEnum : struct, Enum
 {
     public static readonly BindableProperty IconProperty = BindableProperty.Create(nameof(Icon), typeof(object), typeof(BaseIconExtension<TEnum>));
-    public static readonly BindableProperty IconColorProperty = BindableProperty.Create(nameof(IconColor), typeof(Color), typeof(BaseIconExtension<TEnum>));
 
     /// <summary>The icon: a TEnum, or its name or number as text.</summary>
     public object? Icon { get => GetValue(IconProperty); set => SetValue(IconProperty, value); }
-    public Color? IconColor { get => (Color?)GetValue(IconColorProperty); set => SetValue(IconColorProperty, value); }
+    public Color? IconColor { get; set; }
     public double IconSize { get; set; } = MauiIconsBuilder.DefaultIconSize;
 
     public BindingBase ProvideValue(IServiceProvider serviceProvider)
@@ -84,9 +78,5 @@ public abstract class BaseIconExtension<TEnum> : BindableObject, IMarkupExtensio
 /// <summary>C# markup: sets the icon as the button's image.</summary>
 public static class MauiIconMarkupExtensions
 {
-    public static TButton Icon<TButton>(this TButton button, Enum icon, Color? iconColor = null, double? iconSize = null) where TButton : Button
-    {
-        button.ImageSource = MauiIcon.ToImageSource(icon, iconColor, iconSize ?? MauiIconsBuilder.DefaultIconSize);
-        return button;
-    }
+    public static void Icon(this Button button, Enum icon) => button.ImageSource = MauiIcon.ToImageSource(icon, null, MauiIconsBuilder.DefaultIconSize);
 }

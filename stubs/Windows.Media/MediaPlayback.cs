@@ -12,7 +12,7 @@ using Windows.Media.Core;
 
 namespace Windows.Media
 {
-    public enum MediaPlaybackType { Unknown, Music, Video, Image }
+    public enum MediaPlaybackType { Unknown, Music }
 }
 
 namespace Windows.Foundation
@@ -28,9 +28,6 @@ namespace Windows.Media.Core
 
         public Uri Uri { get; }
 
-        /// <summary>Known once the source has been opened; null while unknown.</summary>
-        public TimeSpan? Duration { get; internal set; }
-
         public IDictionary<string, object> CustomProperties { get; } = new Dictionary<string, object>();
 
         public static MediaSource CreateFromUri(Uri uri) => new(uri);
@@ -41,7 +38,7 @@ namespace Windows.Media.Playback
 {
     using Windows.Foundation;
 
-    public enum MediaPlaybackState { None, Opening, Buffering, Playing, Paused }
+    public enum MediaPlaybackState { None, Opening, Playing, Paused }
 
     public sealed class MusicDisplayProperties
     {
@@ -67,17 +64,12 @@ namespace Windows.Media.Playback
         public void ApplyDisplayProperties(MediaItemDisplayProperties value) => _display = value;
     }
 
-    public sealed class CurrentMediaPlaybackItemChangedEventArgs(MediaPlaybackItem? oldItem, MediaPlaybackItem? newItem)
+    public sealed class CurrentMediaPlaybackItemChangedEventArgs(MediaPlaybackItem? newItem)
     {
-        public MediaPlaybackItem? OldItem { get; } = oldItem;
         public MediaPlaybackItem? NewItem { get; } = newItem;
     }
 
-    public sealed class MediaPlaybackItemFailedEventArgs(MediaPlaybackItem item, Exception error)
-    {
-        public MediaPlaybackItem Item { get; } = item;
-        public Exception Error { get; } = error;
-    }
+    public sealed class MediaPlaybackItemFailedEventArgs;
 
     public interface IMediaPlaybackSource;
 
@@ -90,8 +82,6 @@ namespace Windows.Media.Playback
         public Collection<MediaPlaybackItem> Items { get; }
 
         public MediaPlaybackItem? CurrentItem { get; private set; }
-
-        public uint CurrentItemIndex => (uint)Items.IndexOf(CurrentItem!);
 
         public event TypedEventHandler<MediaPlaybackList, CurrentMediaPlaybackItemChangedEventArgs>? CurrentItemChanged;
 
@@ -116,15 +106,13 @@ namespace Windows.Media.Playback
             return CurrentItem;
         }
 
-        internal void RaiseItemFailed(MediaPlaybackItem item, Exception error) =>
-            ItemFailed?.Invoke(this, new MediaPlaybackItemFailedEventArgs(item, error));
+        internal void RaiseItemFailed() => ItemFailed?.Invoke(this, new MediaPlaybackItemFailedEventArgs());
 
         private void SetCurrent(MediaPlaybackItem? item)
         {
             if (item == CurrentItem) return;
-            var old = CurrentItem;
             CurrentItem = item;
-            ThreadPool.QueueUserWorkItem(_ => CurrentItemChanged?.Invoke(this, new CurrentMediaPlaybackItemChangedEventArgs(old, item)));
+            ThreadPool.QueueUserWorkItem(_ => CurrentItemChanged?.Invoke(this, new CurrentMediaPlaybackItemChangedEventArgs(item)));
         }
 
         /// <summary>The current item follows the list: the first item added becomes current, a
@@ -186,7 +174,7 @@ namespace Windows.Media.Playback
         public event TypedEventHandler<MediaPlaybackSession, object>? PlaybackStateChanged;
     }
 
-    public sealed class MediaPlayer : IDisposable
+    public sealed class MediaPlayer
     {
         private static readonly HttpClient _http = new();
         private static readonly TimeSpan _tick = TimeSpan.FromMilliseconds(250);
@@ -240,8 +228,6 @@ namespace Windows.Media.Playback
                 PlaybackSession.PlaybackState = MediaPlaybackState.Paused;
         }
 
-        public void Dispose() => _timer.Dispose();
-
         private void OnItemChanged()
         {
             PlaybackSession.Position = TimeSpan.Zero;
@@ -251,6 +237,7 @@ namespace Windows.Media.Playback
 
         private async Task OpenAsync(MediaPlaybackItem item)
         {
+            TimeSpan? duration;
             try
             {
                 using var response = await _http.GetAsync(item.Source.Uri, HttpCompletionOption.ResponseHeadersRead);
@@ -258,19 +245,19 @@ namespace Windows.Media.Playback
                 await using var stream = await response.Content.ReadAsStreamAsync();
                 var header = new byte[4096];
                 var read = await stream.ReadAtLeastAsync(header, header.Length, throwOnEndOfStream: false);
-                item.Source.Duration = WavDuration(header.AsSpan(0, read)) ?? Mp4Duration(header.AsSpan(0, read));
+                duration = WavDuration(header.AsSpan(0, read)) ?? Mp4Duration(header.AsSpan(0, read));
             }
-            catch (Exception ex)
+            catch
             {
                 if (_opened != item) return;
                 _opened = null;
                 PlaybackSession.PlaybackState = MediaPlaybackState.None;
-                _list?.RaiseItemFailed(item, ex);
+                _list?.RaiseItemFailed();
                 return;
             }
             if (_opened != item) return;
             _ready = true;
-            PlaybackSession.NaturalDuration = item.Source.Duration ?? TimeSpan.Zero;
+            PlaybackSession.NaturalDuration = duration ?? TimeSpan.Zero;
             if (PlaybackSession.PlaybackState == MediaPlaybackState.Opening)
                 PlaybackSession.PlaybackState = MediaPlaybackState.Playing;
         }

@@ -105,13 +105,22 @@ public abstract class AppTestBase(ServerFixture server) : IAsyncLifetime
         return await PageAsync<TPage>(route);
     }
 
+    /// <summary>The shown page's one view of that type (on the UI thread).</summary>
+    protected T Find<T>() where T : Element => App.CurrentPage!.GetVisualTreeDescendants().OfType<T>().Single();
+
     /// <summary>Scrolls the page's list near its end (the list asks for more items).</summary>
-    protected Task LoadMoreAsync() => OnUiAsync(() =>
-        App.CurrentPage!.GetVisualTreeDescendants().OfType<LibraryItemsList>().Single().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
+    protected Task LoadMoreAsync() => OnUiAsync(() => Find<LibraryItemsList>().CollectionView_RemainingItemsThresholdReached(null!, EventArgs.Empty));
 
     /// <summary>What the platform does on a tap (SendTapped is internal).</summary>
     protected static void Tap(IGestureRecognizer tap, View view) =>
         typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(tap, [view, null]);
+
+    /// <summary>Taps the filter box's view check box with that value.</summary>
+    protected Task TapViewAsync(string value) => OnUiAsync(() =>
+    {
+        var layout = (View)App.CurrentPage!.GetVisualTreeDescendants().OfType<CheckBoxExtended>().Single(o => Equals(o.Model?.Value, value)).Content;
+        Tap(layout.GestureRecognizers[0], layout);
+    });
 
     public virtual async Task DisposeAsync()
     {

@@ -4,13 +4,14 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Xunit.Abstractions;
 
 namespace Bralarel.App.Tests;
 
-public sealed class BookReaderScriptTests(ITestOutputHelper output) : IAsyncLifetime
+public sealed class BookReaderScriptTests : IDisposable
 {
     const string Chromium = "/usr/bin/chromium";
     const string Bridge = "window.sent = []; window.HybridWebView = { SendRawMessage: m => window.sent.push(JSON.parse(m)) };";
@@ -30,7 +31,6 @@ public sealed class BookReaderScriptTests(ITestOutputHelper output) : IAsyncLife
     [Fact]
     public async Task ReaderPostsReadyAndPositionsWhilePagingAcrossChapters()
     {
-        if (!File.Exists(Chromium)) { output.WriteLine($"skipped: {Chromium} not found"); return; }
         await StartAsync();
         await WaitForMessagesAsync("ready");
 
@@ -74,11 +74,9 @@ public sealed class BookReaderScriptTests(ITestOutputHelper output) : IAsyncLife
         Assert.Equal((0, 0), (position.GetProperty("spineIndex").GetInt32(), position.GetProperty("paragraph").GetInt32()));
     }
 
-    private async Task StartAsync()
+    private async Task StartAsync([CallerFilePath] string source = "")
     {
-        var folder = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(folder, "002_BralarelApp"))) folder = Path.GetDirectoryName(folder)!;
-        var root = Path.Combine(folder, "002_BralarelApp/src/Resources/Raw/bookviewer");
+        var root = Path.Combine(Path.GetDirectoryName(source)!, "../../002_BralarelApp/src/Resources/Raw/bookviewer");
         var port = FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
@@ -181,15 +179,12 @@ public sealed class BookReaderScriptTests(ITestOutputHelper output) : IAsyncLife
     private async Task<bool> IsOnScreenAsync(string selector) => (await EvalAsync(
         $"(() => {{ const c = document.getElementById('content').getBoundingClientRect(); const r = document.querySelector('{selector}').getClientRects()[0]; return r.left >= c.left - 1 && r.left < c.right; }})()")).GetBoolean();
 
-    public Task InitializeAsync() => Task.CompletedTask;
-
-    public Task DisposeAsync()
+    public void Dispose()
     {
         _socket?.Dispose();
         if (_chromium is { HasExited: false }) _chromium.Kill(true);
         _chromium?.WaitForExit(5000);
         if (_listener.IsListening) _listener.Stop();
         try { Directory.Delete(_profile, true); } catch (IOException) { }
-        return Task.CompletedTask;
     }
 }

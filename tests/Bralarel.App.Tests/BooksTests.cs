@@ -248,7 +248,7 @@ public sealed class BooksTests : OwnServerTestBase
         Assert.Equal(2, (await ServerBookAsync())!.Progress);
         await OnUiAsync(reader.PreviousPage);
         await App.WaitForAsync(() => reader.CurrentPage.PageNumber == 1);
-        await App.InvokeAsync(() => App.CurrentPage!.GetVisualTreeDescendants().OfType<Picker>().Single().SelectedIndex = 2);
+        await App.InvokeAsync(() => Find<Picker>().SelectedIndex = 2);
         await App.WaitForAsync(() => reader.CurrentPage.PageNumber == 3);
         Assert.Equal(3, (await ServerBookAsync())!.Progress);
     }

@@ -50,9 +50,9 @@ public sealed class ComicsTests : OwnServerTestBase
 
         await OnUiAsync(() => Find<SearchBar>().Text = "");
         await ShowsAsync(comics.Items, "Ash and Ember", "Night Owls");
-        await TapViewAsync("Not read");
+        await TapViewAsync("not-read");
         await ShowsAsync(comics.Items, "Ash and Ember", "Blue Harbor", "Night Owls");
-        await TapViewAsync("Reading");
+        await TapViewAsync("reading");
         await ShowsAsync(comics.Items, "Ash and Ember");
 
         await StartAsync();
@@ -70,7 +70,7 @@ public sealed class ComicsTests : OwnServerTestBase
         await ShowsAsync(comics.Items, "Night Owls");
         Assert.All(ServerIssues("s1"), o => Assert.Equal(o.Length, o.Progress));
 
-        await TapViewAsync("Not read");
+        await TapViewAsync("not-read");
         await ShowsAsync(comics.Items, "Ash and Ember", "Blue Harbor", "Night Owls");
         var harbor = Row(comics.Items, "Blue Harbor");
         Assert.DoesNotContain("Mark as not read", Shown(await CardAsync(comics.Commands, Row(comics.Items, "Night Owls"))));
@@ -150,7 +150,7 @@ public sealed class ComicsTests : OwnServerTestBase
         await LoadMoreAsync();
         await App.WaitForAsync(() => issues.Items.Count == 108);
 
-        await TapViewAsync("Not read");
+        await TapViewAsync("not-read");
         await App.WaitForAsync(() => issues.Items.Count == 100 && issues.Items[0].Title == "#1 Sparks");
 
         await ClickAsync(issues.Commands, issues.Items[1], "Open");
@@ -169,7 +169,7 @@ public sealed class ComicsTests : OwnServerTestBase
         await ShowsAsync(issues.Items, "#3 Blaze");
         await App.WaitForAsync(() => ((Series)Row(comics.Items, "Ash and Ember")).ProgressFormatted == "2/3");
 
-        await TapViewAsync("Not read");
+        await TapViewAsync("not-read");
         await ShowsAsync(issues.Items, "#1 Sparks", "#2 Kindling", "#3 Blaze");
         await ClickAsync(issues.Commands, issues.Items[0], "Mark as not read");
         await App.WaitForAsync(() => ((Issue)issues.Items[0]).ProgressFormatted == "0/3");
@@ -316,15 +316,6 @@ public sealed class ComicsTests : OwnServerTestBase
         await ClickAsync(issues.Commands, Row(issues.Items, issue), "Open");
         return (await PageAsync<ComicViewerPage>("//comics/issues/comicviewer")).DefaultViewModel;
     }
-
-    private T Find<T>() where T : Element => App.CurrentPage!.GetVisualTreeDescendants().OfType<T>().First();
-
-    /// <summary>Taps the filter box's view checkbox with that label.</summary>
-    private Task TapViewAsync(string label) => OnUiAsync(() =>
-    {
-        var box = Find<LibraryFilterBox>().GetVisualTreeDescendants().OfType<CheckBoxExtended>().Single(o => o.Model!.Label == label);
-        Tap(((View)box.Content).GestureRecognizers[0], box);
-    });
 
     /// <summary>The card the list shows for the item (its shown commands and status messages).</summary>
     private Task<Card> CardAsync(List<DynamicCommand> commands, BaseItem item) => App.InvokeAsync(() => new Card { Commands = commands, Item = item });

@@ -78,7 +78,7 @@ public sealed class MoviesNotesTitleTests : OwnServerTestBase
     {
         var page = await OpenAsync<NotesPage>("//notes");
         var notes = page.DefaultViewModel;
-        var list = await App.InvokeAsync(() => App.CurrentPage!.GetVisualTreeDescendants().OfType<CollectionView>().Single());
+        var list = await App.InvokeAsync(() => Find<CollectionView>());
         await App.WaitForAsync(() => notes.Items.Count == 3);
         Assert.Same(notes.Items, list.ItemsSource);
         Assert.Equal(["Ideas", "Reading plan", "Shopping list"], notes.Items.Select(o => o.Title));

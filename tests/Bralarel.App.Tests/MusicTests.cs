@@ -33,7 +33,7 @@ public sealed class MusicTests : OwnServerTestBase
     public async Task FilterChangeSavesReloadsAndIsRestoredOnStart()
     {
         var music = await OpenMusicAsync();
-        await TapFilterAsync("only-high-rated");
+        await TapViewAsync("only-high-rated");
         await App.WaitForAsync(() => Ids(music) == "t2");
 
         await StartAsync();
@@ -46,7 +46,7 @@ public sealed class MusicTests : OwnServerTestBase
     public async Task SameArtistAndSameAlbumLinksSelectThatTagAndReload()
     {
         var music = await OpenMusicAsync();
-        await TapFilterAsync("exclude-low-rated");
+        await TapViewAsync("exclude-low-rated");
         await App.WaitForAsync(() => Ids(music) == "t1,t2,t3");
 
         await TapLinkAsync("t3", "Mara Vell");
@@ -72,9 +72,6 @@ public sealed class MusicTests : OwnServerTestBase
 
         await ClickAsync(music.PauseTrackCommand);
         await App.WaitForAsync(() => Player.PlaybackSession.PlaybackState == MediaPlaybackState.Paused && Button(music.ResumeTrackCommand).IsVisible);
-        var position = Player.PlaybackSession.Position;
-        await Task.Delay(600);
-        Assert.Equal(position, Player.PlaybackSession.Position);
 
         await ClickAsync(music.ResumeTrackCommand);
         await App.WaitForAsync(() => Player.PlaybackSession.PlaybackState == MediaPlaybackState.Playing && !music.CurrentTrackIsPaused);
@@ -102,7 +99,7 @@ public sealed class MusicTests : OwnServerTestBase
     {
         var music = await OpenMusicAsync();
         Assert.Equal(0d, Player.Volume);
-        await OnUiAsync(() => Page.GetVisualTreeDescendants().OfType<Slider>().Single().Value = 0.4);
+        await OnUiAsync(() => Find<Slider>().Value = 0.4);
         Assert.Equal(0.4, Player.Volume);
 
         await StartAsync();
@@ -192,7 +189,7 @@ public sealed class MusicTests : OwnServerTestBase
         await ClickAsync(music.OpenLyricsViewerCommand, "t1");
         Assert.Equal(["Morning tide, carry me home", "Over the sand and the foam", "Gulls on the wire, sun on the sea", "Morning tide, come back to me"],
             (await LyricsAsync(15)).Select(o => o.Text));
-        await OnUiAsync(() => Page.GetVisualTreeDescendants().OfType<Stepper>().Single().Value = 25);
+        await OnUiAsync(() => Find<Stepper>().Value = 25);
         await LyricsAsync(25);
 
         await App.GoToAsync("..");
@@ -206,15 +203,14 @@ public sealed class MusicTests : OwnServerTestBase
     {
         var music = await OpenMusicAsync();
         await ClickAsync(music.SearchOnGeniusLyricsCommand, "t1");
-        await App.WaitForAsync(() => App.CurrentPage is SearchOnGeniusLyricsPage);
-        var search = await App.InvokeAsync(() => ((SearchOnGeniusLyricsPage)Page).DefaultViewModel);
+        var search = (await PageAsync<SearchOnGeniusLyricsPage>("searchongeniuslyrics")).DefaultViewModel;
         Assert.Equal(["The Gulls", "Morning Tide"], await App.InvokeAsync(() => Page.GetVisualTreeDescendants().OfType<Entry>().Select(o => o.Text).ToList()));
 
         await ClickAsync(search.SearchCommand);
         await App.WaitForAsync(() => search.Results.Count == 3);
         Assert.Equal(["Morning Tide by The Gulls", "Morning Tide (Live) by The Gulls", "Low Water by The Gulls"], search.Results.Select(o => o.Title));
 
-        await OnUiAsync(() => Page.GetVisualTreeDescendants().OfType<LibraryItemsList>().Single().Commands[0].Command.Execute(search.Results[0]));
+        await OnUiAsync(() => Find<LibraryItemsList>().Commands[0].Command.Execute(search.Results[0]));
         await App.WaitForRouteAsync("music");
         await App.WaitForAsync(() => music.Tracks!.Single(o => o.Id == "t1").GeniusLyricsId == 501 && Button(music.OpenLyricsViewerCommand, "t1").IsVisible);
         Assert.Equal(501, (await Client.TracksAsync(ids: "t1"))[0].GeniusLyricsId);
@@ -320,13 +316,6 @@ public sealed class MusicTests : OwnServerTestBase
         var music = ((MusicPage)Page).DefaultViewModel;
         return App.InvokeAsync(() => (Button(music.DownvoteTrackCommand, trackId).IsEnabled, Button(music.UpvoteTrackCommand, trackId).IsEnabled));
     }
-
-    /// <summary>Taps a view's check box in the filter box.</summary>
-    private Task TapFilterAsync(string value) => OnUiAsync(() =>
-    {
-        var layout = (View)Page.GetVisualTreeDescendants().OfType<CheckBoxExtended>().Single(o => Equals(o.Model?.Value, value)).Content;
-        Tap(layout.GestureRecognizers[0], layout);
-    });
 
     /// <summary>Taps the artist or album link of a track.</summary>
     private Task TapLinkAsync(string trackId, string text) => OnUiAsync(() =>

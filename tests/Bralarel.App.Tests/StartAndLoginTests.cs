@@ -8,13 +8,6 @@ namespace Bralarel.App.Tests;
 public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
 {
     [Fact]
-    public async Task StartWithoutSavedKeyShowsLogin()
-    {
-        await App.WaitForRouteAsync("login");
-        Assert.IsType<LoginPage>(await App.InvokeAsync(() => App.CurrentPage));
-    }
-
-    [Fact]
     public async Task LoginReachesHomeAndSecondLoginReusesDeviceKey()
     {
         await LoginAsync();
@@ -22,6 +15,8 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
         Assert.Single((await ServerProfileAsync(key)).ApiKeys, o => o.DisplayName == KeyName);
 
         await App.ChooseMenuAsync("Log out");
+        await App.WaitForRouteAsync("login");
+        Assert.Null(Get<GlobalStateService>().Profile);
         await LoginAsync();
 
         Assert.Equal(key, Get<GlobalStateService>().ApiKey);
@@ -31,9 +26,9 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
     [Theory]
     [InlineData("", "Please fill in all fields")]
     [InlineData("wrong", "Authentication failed")]
-    public async Task EmptyFieldOrWrongPasswordToastsAndStaysOnLogin(string password, string toast)
+    public async Task StartWithoutSavedKeyShowsLoginThatToastsOnEmptyFieldOrWrongPassword(string password, string toast)
     {
-        await App.WaitForRouteAsync("login");
+        Assert.IsType<LoginPage>(await PageAsync<Page>("login"));
         await App.LoginAsync("demo", password);
 
         await App.WaitForLineAsync("toast: " + toast);
@@ -52,15 +47,12 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
         Assert.DoesNotContain(App.Lines, o => o.Contains("login"));
     }
 
-    [Theory]
-    [InlineData("flyout")]
-    [InlineData("settings")]
-    public async Task LogoutReturnsToLogin(string from)
+    [Fact]
+    public async Task LogoutFromSettingsReturnsToLogin()
     {
         await LoginAsync();
 
-        if (from == "flyout") await App.ChooseMenuAsync("Log out");
-        else await App.InvokeAsync(() => { Get<SettingsPage>().DefaultViewModel.LogoutCommand.Execute(null); return true; });
+        await OnUiAsync(() => Get<SettingsPage>().DefaultViewModel.LogoutCommand.Execute(null));
 
         await App.WaitForRouteAsync("login");
         Assert.Null(Get<GlobalStateService>().Profile);
@@ -73,7 +65,7 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
         var apiKey = Get<GlobalStateService>().ApiKey;
         var profile = await ServerProfileAsync(apiKey!);
 
-        var home = (HomePage)(await App.InvokeAsync(() => App.CurrentPage))!;
+        var home = await PageAsync<HomePage>("//home");
         await App.WaitForAsync(() => home.DefaultViewModel.Statistics.Count > 0);
         Assert.Equal("Comics", home.DefaultViewModel.Statistics[0].LibraryName);
         Assert.All(home.DefaultViewModel.Statistics[0].Recent!, o => Assert.NotNull(o.ProgressFormatted));
@@ -95,8 +87,7 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
 
         var (url, name) = apps.First();
         await App.ChooseMenuAsync(name);
-        await App.WaitForRouteAsync("webview");
-        var page = (WebViewPage)(await App.InvokeAsync(() => App.CurrentPage))!;
+        var page = await PageAsync<WebViewPage>("webview");
         Assert.Equal(new Uri(new Uri(Server.Url), url).AbsoluteUri, page.DefaultViewModel.Item.Url);
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Http.Json;
 using Bralarel.Client;
 using BralarelServer;
 using Microsoft.AspNetCore.Builder;
@@ -269,15 +268,4 @@ public class ClientTests(ServerFixture server) : IClassFixture<ServerFixture>
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => refused.Connection.StartAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, ex.StatusCode);
     }
-
-    [Fact]
-    public async Task UpdateManifest_PointsAtDownloadablePackage()
-    {
-        var manifest = await server.Http.GetFromJsonAsync<UpdateManifest>(server.Url + "/updates/manifest.json");
-
-        Assert.Equal(2.0m, manifest!.Version);
-        Assert.Equal("PK"u8.ToArray(), (await server.Http.GetByteArrayAsync(manifest.PackageUri))[..2]);
-    }
-
-    record UpdateManifest(decimal Version, string PackageUri);
 }

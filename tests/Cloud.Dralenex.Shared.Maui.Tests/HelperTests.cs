@@ -6,7 +6,6 @@ using Polly;
 
 namespace Cloud.Dralenex.Shared.Maui.Tests;
 
-[Collection("console")]
 public class TaskHelperTests
 {
     public TaskHelperTests() => TestHost.Init();

@@ -5,7 +5,6 @@ namespace Cloud.Dralenex.Shared.Maui.Extensions;
 /// <summary>
 /// {ext:Localize ResourceKey=ui.home} gives the text of the key in the current language.
 /// </summary>
-[ContentProperty(nameof(ResourceKey))]
 public class LocalizeExtension : BindableObject, IMarkupExtension<string>
 {
     public static readonly BindableProperty ResourceKeyProperty = BindableProperty.Create(nameof(ResourceKey), typeof(string), typeof(LocalizeExtension));

@@ -12,7 +12,7 @@ internal static class LocalizeHelper
     /// <summary>
     /// Reads the dotted key (e.g. "ui.home") as a path in the language file of the current UI
     /// culture ("it-it", then "it", then "en"). A missing key yields the key itself. "{name}" in the
-    /// text is filled from data's property or dictionary entry of that name.
+    /// text is filled from data's property of that name.
     /// </summary>
     public static string Localize(IReadOnlyDictionary<string, JsonNode> languageFiles, string resourceKey, object? data = null)
     {
@@ -39,11 +39,9 @@ internal static class LocalizeHelper
             return text;
         }
 
-        var values = data as IDictionary<string, object?>
-            ?? data.GetType().GetProperties().ToDictionary(o => o.Name, o => o.GetValue(data));
-        foreach (var (key, item) in values)
+        foreach (var property in data.GetType().GetProperties())
         {
-            text = text.Replace("{" + key + "}", Convert.ToString(item, culture));
+            text = text.Replace("{" + property.Name + "}", Convert.ToString(property.GetValue(data), culture));
         }
 
         return text;

@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using Cloud.Dralenex.Shared.Models;
 
 namespace Cloud.Dralenex.Shared.Services;
@@ -10,12 +9,10 @@ namespace Cloud.Dralenex.Shared.Services;
 /// </summary>
 public abstract class ManifestUpdateCheckerBase(string? manifestUri, decimal currentVersion)
 {
-    static readonly JsonSerializerOptions _jsonOptions = new(JsonSerializerDefaults.Web) { NumberHandling = JsonNumberHandling.AllowReadingFromString };
-
     public async Task<UpdateManifest?> FetchManifestAsync()
     {
         using var client = new HttpClient();
-        return await client.GetFromJsonAsync<UpdateManifest>(manifestUri, _jsonOptions);
+        return await client.GetFromJsonAsync<UpdateManifest>(manifestUri);
     }
 
     /// <summary>
