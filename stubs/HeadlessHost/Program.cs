@@ -79,7 +79,8 @@ _ = Task.Run(async () =>
                     await app.InvokeAsync(() =>
                     {
                         var card = Rows(app).First(o => ((Bralarel.Client.BaseItem)o.Item).Title == title);
-                        card.ShownCommands.First(o => o.DisplayName == action).Command!.Execute(card.Item);
+                        var command = card.ShownCommands.First(o => o.DisplayName == action);
+                        if (command.Command == null) command.Action!(card.Item); else command.Command.Execute(card.Item);
                         return true;
                     });
                     app.Report($"[host] clicked {action} on {title}");
