@@ -32,6 +32,8 @@ for (var i = 0; i + 1 < args.Length; i += 2)
 }
 
 await using var app = await HeadlessPlatform.StartAsync(options);
+// The pages' HybridWebViews run in headless Chromium (see ChromiumWebViewHandler.cs).
+await app.Ui.InvokeAsync(() => ChromiumWebViewHandler.AttachWhenShown(app));
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; stop.TrySetResult(); });
