@@ -81,16 +81,34 @@ public sealed class ChromiumWebViewHandler() : ViewHandler<IView, object>(new Pr
             while (_listener.IsListening) _ = AnswerAsync(await _listener.GetContextAsync(), root);
         });
 
+        (_chromium, var socket) = await StartChromiumAsync($"http://127.0.0.1:{port}/{defaultFile}", _profile, "800,600");
+        _socket.SetResult(socket);
+
+        var buffer = new byte[1 << 16];
+        using var message = new MemoryStream();
+        while (true)
+        {
+            var result = await socket.ReceiveAsync(buffer, default);
+            message.Write(buffer, 0, result.Count);
+            if (!result.EndOfMessage) continue;
+            var answer = JsonDocument.Parse(message.ToArray()).RootElement;
+            message.SetLength(0);
+            if (answer.TryGetProperty("id", out var id) && _answers.TryRemove(id.GetInt32(), out var waiting)) waiting.SetResult(answer);
+        }
+    }
+
+    /// <summary>Starts headless Chromium on the page at that URL and connects to the page's DevTools socket.</summary>
+    public static async Task<(Process, ClientWebSocket)> StartChromiumAsync(string url, string profile, string windowSize)
+    {
         var devToolsPort = FreePort();
-        _chromium = Process.Start(new ProcessStartInfo(Chromium,
+        var chromium = Process.Start(new ProcessStartInfo(Chromium,
         [
             "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--disable-background-networking", "--disable-component-update",
-            "--disable-sync", "--no-first-run", $"--user-data-dir={_profile}", $"--remote-debugging-port={devToolsPort}", "--window-size=800,600",
-            $"http://127.0.0.1:{port}/{defaultFile}",
+            "--disable-sync", "--no-first-run", $"--user-data-dir={profile}", $"--remote-debugging-port={devToolsPort}", $"--window-size={windowSize}", url,
         ]) { RedirectStandardError = true, RedirectStandardOutput = true })!;
-        lock (Running) Running.Add(_chromium);
-        _chromium.BeginErrorReadLine();
-        _chromium.BeginOutputReadLine();
+        lock (Running) Running.Add(chromium);
+        chromium.BeginErrorReadLine();
+        chromium.BeginOutputReadLine();
 
         // The page's DevTools socket, once Chromium lists the page
         using var http = new HttpClient();
@@ -107,19 +125,7 @@ public sealed class ChromiumWebViewHandler() : ViewHandler<IView, object>(new Pr
         }
         var socket = new ClientWebSocket();
         await socket.ConnectAsync(new Uri(socketUrl ?? throw new TimeoutException("Chromium listed no page")), default);
-        _socket.SetResult(socket);
-
-        var buffer = new byte[1 << 16];
-        using var message = new MemoryStream();
-        while (true)
-        {
-            var result = await socket.ReceiveAsync(buffer, default);
-            message.Write(buffer, 0, result.Count);
-            if (!result.EndOfMessage) continue;
-            var answer = JsonDocument.Parse(message.ToArray()).RootElement;
-            message.SetLength(0);
-            if (answer.TryGetProperty("id", out var id) && _answers.TryRemove(id.GetInt32(), out var waiting)) waiting.SetResult(answer);
-        }
+        return (chromium, socket);
     }
 
     private async Task AnswerAsync(HttpListenerContext context, string root)
@@ -200,7 +206,7 @@ public sealed class ChromiumWebViewHandler() : ViewHandler<IView, object>(new Pr
         return copy.ToArray();
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
         listener.Start();

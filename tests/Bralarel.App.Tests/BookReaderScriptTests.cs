@@ -7,13 +7,13 @@ using System.Net.WebSockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using HeadlessHost;
 using Xunit.Abstractions;
 
 namespace Bralarel.App.Tests;
 
 public sealed class BookReaderScriptTests : IDisposable
 {
-    const string Chromium = "/usr/bin/chromium";
     const string Bridge = "window.sent = []; window.HybridWebView = { SendRawMessage: m => window.sent.push(JSON.parse(m)) };";
     static readonly string Filler = string.Concat(Enumerable.Range(0, 30).Select(i => $"<p>Paragraph {i} of a chapter long enough to need several pages in a small window.</p>"));
     static readonly Dictionary<string, string> Chapters = new()
@@ -77,7 +77,7 @@ public sealed class BookReaderScriptTests : IDisposable
     private async Task StartAsync([CallerFilePath] string source = "")
     {
         var root = Path.Combine(Path.GetDirectoryName(source)!, "../../002_BralarelApp/src/Resources/Raw/bookviewer");
-        var port = FreePort();
+        var port = ChromiumWebViewHandler.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
         _ = Task.Run(async () =>
@@ -101,41 +101,7 @@ public sealed class BookReaderScriptTests : IDisposable
             }
         });
 
-        var devToolsPort = FreePort();
-        _chromium = Process.Start(new ProcessStartInfo(Chromium,
-        [
-            "--headless", "--no-sandbox", "--disable-gpu", "--disable-quic", "--disable-background-networking", "--disable-component-update",
-            "--disable-sync", "--no-first-run", $"--user-data-dir={_profile}", $"--remote-debugging-port={devToolsPort}", "--window-size=500,400",
-            $"http://127.0.0.1:{port}/index.html",
-        ]) { RedirectStandardError = true, RedirectStandardOutput = true })!;
-        _chromium.BeginErrorReadLine();
-        _chromium.BeginOutputReadLine();
-
-        using var http = new HttpClient();
-        string? socketUrl = null;
-        for (var i = 0; socketUrl == null && i < 100; i++)
-        {
-            try
-            {
-                var targets = JsonDocument.Parse(await http.GetStringAsync($"http://127.0.0.1:{devToolsPort}/json/list")).RootElement;
-                socketUrl = targets.EnumerateArray().FirstOrDefault(o => o.GetProperty("type").GetString() == "page"
-                    && o.GetProperty("url").GetString()!.Contains("index.html")) is { ValueKind: JsonValueKind.Object } page
-                    ? page.GetProperty("webSocketDebuggerUrl").GetString() : null;
-            }
-            catch (HttpRequestException) { }
-            if (socketUrl == null) await Task.Delay(100);
-        }
-        _socket = new ClientWebSocket();
-        await _socket.ConnectAsync(new Uri(socketUrl!), default);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        (_chromium, _socket) = await ChromiumWebViewHandler.StartChromiumAsync($"http://127.0.0.1:{port}/index.html", _profile, "500,400");
     }
 
     /// <summary>Evaluates an expression in the page (awaiting a promise) and returns its value.</summary>
