@@ -16,8 +16,8 @@ namespace Bralarel.Client
 
         public WebSocketClient(string serverUrl, string? apiKey = null, string? sessionKey = null)
         {
-            // Only one header is ever sent: when both keys are given, the session key overwrites
-            // the API key. With neither key, the header name stays an empty string.
+            // At most one header is sent: when both keys are given, the session key overwrites
+            // the API key. With neither key, no header is sent.
             string headerName = string.Empty;
             string headerValue = string.Empty;
             if (apiKey != null)
@@ -36,7 +36,8 @@ namespace Bralarel.Client
             Connection = new HubConnectionBuilder()
                 .WithUrl(serverUrl + "/ws", connection =>
                 {
-                    connection.Headers.Add(headerName, headerValue);
+                    if (headerName.Length > 0)
+                        connection.Headers.Add(headerName, headerValue);
                 })
                 .Build();
         }

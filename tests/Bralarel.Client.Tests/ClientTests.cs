@@ -267,5 +267,9 @@ public class ClientTests(ServerFixture server) : IClassFixture<ServerFixture>
         var refused = new WebSocketClient(server.Url, apiKey: "wrong");
         var ex = await Assert.ThrowsAsync<HttpRequestException>(() => refused.Connection.StartAsync());
         Assert.Equal(HttpStatusCode.Unauthorized, ex.StatusCode);
+
+        // With no key at all the server is asked without a key header, and refuses.
+        ex = await Assert.ThrowsAsync<HttpRequestException>(() => new WebSocketClient(server.Url).Connection.StartAsync());
+        Assert.Equal(HttpStatusCode.Unauthorized, ex.StatusCode);
     }
 }
