@@ -118,11 +118,23 @@ public sealed class MoviesNotesTitleTests : OwnServerTestBase
 
         await App.WaitForAsync(() => Button("DownloadUpdateButton").IsVisible);
         var package = Path.Combine(KnownFolders.GetPath(KnownFolder.Downloads), "Bralarel.App_2.0.0.0.msix");
-        File.Delete(package);
+        File.WriteAllBytes(package, new byte[1000]); // an earlier, longer file of the same name
         await OnUiAsync(() => Button("DownloadUpdateButton").SendClicked());
         await App.WaitForLineAsync("[launcher] " + package);
         Assert.Equal(await new HttpClient().GetByteArrayAsync(Server.Url + "/updates/Bralarel.App_2.0.0.0.msix"), File.ReadAllBytes(package));
         File.Delete(package);
+
+        // The title of a page that was closed no longer follows the work.
+        await OpenAsync<NotesPage>("note");
+        var closed = await App.InvokeAsync(() => ((View)Shell.GetTitleView(App.CurrentPage)).GetVisualTreeDescendants().OfType<PageTitle>().Single());
+        Assert.NotSame(title, closed);
+        await App.GoToAsync("..");
+        await App.WaitForRouteAsync("//notes");
+        using (Get<IsWorkingService>().GetWorkingScope())
+        {
+            await App.WaitForAsync(() => title.IsBusy);
+            Assert.False(closed.IsBusy);
+        }
     }
 
     private async Task<Movie?> ServerMovieAsync(string id) =>

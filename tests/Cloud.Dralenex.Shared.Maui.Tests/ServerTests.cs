@@ -22,6 +22,15 @@ public sealed class ServerFixture : IAsyncLifetime
             lock (Requests) Requests[context.Request.Path] = Requests.GetValueOrDefault(context.Request.Path) + 1;
             await next();
         });
+        // A download that breaks off after its first bytes.
+        App.MapGet("/broken", async context =>
+        {
+            context.Response.ContentLength = 1000;
+            await context.Response.Body.WriteAsync(new byte[10]);
+            await context.Response.Body.FlushAsync();
+            await Task.Delay(300);
+            context.Abort();
+        });
         await App.StartAsync();
         BaseUrl = App.Urls.First();
     }
@@ -61,6 +70,10 @@ public class RemoteResourceCacheServiceTests(ServerFixture server) : IClassFixtu
         await cache.EnsureCache(uri);
         cache.ClearCache(TimeSpan.Zero);
         Assert.Null(cache.GetFromCache(uri));
+
+        var broken = new Uri(server.BaseUrl + "/broken");
+        await Assert.ThrowsAnyAsync<Exception>(() => cache.Get(broken));
+        Assert.Null(cache.GetFromCache(broken));
     }
 }
 

@@ -38,6 +38,11 @@ public class CardTests
         Assert.True(issue.Read);
         Assert.Equal(["Open", "Read"], card.ShownCommands.Select(o => o.DisplayName));
         Assert.Equal(["Read"], card.StatusMessages);
+
+        // Another card on the same command list keeps the first card's labels as they were.
+        var other = new Card { Commands = commands, Item = new Issue() };
+        Assert.Equal(["Open", "Mark read", "Not read"], other.ShownCommands.Select(o => o.DisplayName));
+        Assert.Equal(["Open", "Read"], card.ShownCommands.Select(o => o.DisplayName));
     }
 }
 

@@ -21,4 +21,14 @@ public class DynamicCommand
     public Func<object, bool> IsVisibleFunc { get; set; } = _ => true;
     public KnownColors Color { get; set; } = KnownColors.Neutral;
     public bool ShowDisplayNameAsStatusMessage { get; set; }
+
+    /// <summary>
+    /// A copy of this command with another label; the command list itself stays unchanged.
+    /// </summary>
+    public DynamicCommand WithDisplayName(string displayName)
+    {
+        var copy = (DynamicCommand)MemberwiseClone();
+        copy.DisplayName = displayName;
+        return copy;
+    }
 }

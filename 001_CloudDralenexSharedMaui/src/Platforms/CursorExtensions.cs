@@ -21,9 +21,14 @@ public static class CursorExtensions
         if (mauiContext == null)
             return;
 
+        // Loaded comes again after each unload; the pointer handlers are hooked once per native view.
+        object? hookedView = null;
         visualElement.Loaded += (s, e) =>
         {
             var nativeVisualElement = visualElement.ToPlatform(mauiContext);
+            if (nativeVisualElement == hookedView)
+                return;
+            hookedView = nativeVisualElement;
 
             nativeVisualElement.PointerEntered += (s, e) =>
             {

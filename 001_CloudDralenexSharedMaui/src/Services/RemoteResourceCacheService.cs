@@ -38,8 +38,13 @@ public class RemoteResourceCacheService
             if (file.Exists == false || file.LastWriteTimeUtc.AddDays(5) < DateTime.UtcNow)
             {
                 using var stream = await _httpClient.GetStreamAsync(uri);
-                await using var outStream = File.Create(filePath);
-                await stream.CopyToAsync(outStream);
+                // Written aside and moved in only once complete, so a broken download leaves no
+                // partial file to be served from the cache.
+                await using (var outStream = File.Create(filePath + ".part"))
+                {
+                    await stream.CopyToAsync(outStream);
+                }
+                File.Move(filePath + ".part", filePath, true);
             }
         }
         finally

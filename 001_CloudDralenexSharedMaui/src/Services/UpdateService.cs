@@ -74,7 +74,7 @@ public class UpdateService : ManifestUpdateCheckerBase
 
             try
             {
-                using (var outStream = File.OpenWrite(downloadFileName))
+                using (var outStream = File.Create(downloadFileName))
                 {
                     await stream.CopyToAsync(outStream);
                 }

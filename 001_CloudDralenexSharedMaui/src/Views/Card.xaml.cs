@@ -23,14 +23,14 @@ public partial class Card : ContentView
     }
 
     /// <summary>
-    /// Does nothing until both Commands and Item are set. DisplayNameFunc overwrites DisplayName on
-    /// the shared command objects, so another card using the same list sees the last item's labels.
+    /// Does nothing until both Commands and Item are set. A command with a DisplayNameFunc is shown
+    /// as a copy labelled for this card's item, so cards sharing the command list keep their own labels.
     /// </summary>
     private void DetermineShownCommands()
     {
         if (Commands == null || Item == null) return;
         var shownCommands = Commands.Where(o => o.IsVisibleFunc(Item)).ToList();
-        shownCommands.ForEach(o => o.DisplayName = o.DisplayNameFunc == null ? o.DisplayName : o.DisplayNameFunc(Item));
+        shownCommands = shownCommands.Select(o => o.DisplayNameFunc == null ? o : o.WithDisplayName(o.DisplayNameFunc(Item))).ToList();
         ShownCommands = shownCommands;
         StatusMessages = ShownCommands.Where(o => o.ShowDisplayNameAsStatusMessage).Select(o => o.DisplayName).ToList();
         OnPropertyChanged(nameof(ShownCommands));

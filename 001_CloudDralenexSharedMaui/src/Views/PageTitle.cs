@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Reactive.Disposables;
 using System.Windows.Input;
 using Cloud.Dralenex.Shared.Maui.Helpers;
 using Cloud.Dralenex.Shared.Maui.Services;
@@ -18,12 +19,19 @@ public partial class PageTitle
     {
         InitializeComponent();
         _isWorkingService = ServiceHelper.GetService<IsWorkingService>();
-        // The Rx subscriptions are never disposed, so the services hold this view for as long as
-        // they live; each new instance adds another subscription.
-        _isWorkingService.IsWorkingSubject.Subscribe(o => IsBusy = o);
         _updateService = ServiceHelper.GetService<UpdateService>();
-        _updateService.NewVersionAvailableSubject.Subscribe(o => NewVersionAvailable = o);
+        // The Rx subscriptions end when the view leaves the window, so the services no longer hold
+        // it, and start again when it comes back (both subjects replay their current value).
+        Subscribe();
+        Loaded += (_, _) => Subscribe();
+        Unloaded += (_, _) => { _subscriptions?.Dispose(); _subscriptions = null; };
     }
+
+    private IDisposable? _subscriptions;
+
+    private void Subscribe() => _subscriptions ??= new CompositeDisposable(
+        _isWorkingService.IsWorkingSubject.Subscribe(o => IsBusy = o),
+        _updateService.NewVersionAvailableSubject.Subscribe(o => NewVersionAvailable = o));
 
     [AutoBindable(DefaultValue = "false", DefaultBindingMode = nameof(BindingMode.OneWay))]
     private bool _isBusy;
