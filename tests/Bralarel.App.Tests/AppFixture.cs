@@ -92,6 +92,19 @@ public abstract class AppTestBase(ServerFixture server) : IAsyncLifetime
         await App.WaitForAsync(() => !Get<IsWorkingService>().IsWorkingSubject.Value);
     }
 
+    /// <summary>
+    /// Starts a load twice at once (from the UI thread, as the list and the buttons do) and waits for
+    /// both; true when the bound list changed on the UI thread only.
+    /// </summary>
+    protected async Task<bool> TwoLoadsAtOnceAsync(System.Collections.Specialized.INotifyCollectionChanged list, Action load)
+    {
+        var onUi = true;
+        list.CollectionChanged += (_, _) => onUi &= !App.Ui.IsDispatchRequired;
+        await OnUiAsync(() => { load(); load(); });
+        await SettledAsync();
+        return onUi;
+    }
+
     /// <summary>The page shown once the shell is at the route.</summary>
     protected async Task<TPage> PageAsync<TPage>(string route) where TPage : Page
     {

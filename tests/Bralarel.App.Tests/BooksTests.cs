@@ -37,6 +37,10 @@ public sealed class BooksTests : OwnServerTestBase
         await LoadMoreAsync();
         await App.WaitForAsync(() => books.Items.Count == 26);
         Assert.Equal(26, books.Items.Select(o => o.Id).Distinct().Count());
+        await OnUiAsync(books.FilterChanged);
+        await App.WaitForAsync(() => books.Items.Count == 20);
+        Assert.True(await TwoLoadsAtOnceAsync(books.Items, books.LoadItemsPage));
+        Assert.Equal(26, books.Items.Count);
 
         await OnUiAsync(() => { books.Filter.Tags[0].IsChecked = true; books.FilterChanged(); });
         await SettledAsync();
@@ -216,6 +220,7 @@ public sealed class BooksTests : OwnServerTestBase
     public async Task PageReaderRendersPagesIntoLabelsTurnsThemAndSendsProgressAndFirstVisibleParagraph()
     {
         var book = (await ServerBookAsync())!;
+        lock (Library) Library.BookPages["b1"][0] = Library.BookPages["b1"][0].Replace("<img ", "<img data-paragraph-index=\"9\" ");
         await App.InvokeAsync(() => App.Shell.GoToAsync("bookviewer", new Dictionary<string, object> { ["book"] = book }));
         var reader = (await PageAsync<BookViewerPage>("bookviewer")).DefaultViewModel;
         await App.WaitForAsync(() => reader.TheStack.Children.OfType<Rectangle>().Any());

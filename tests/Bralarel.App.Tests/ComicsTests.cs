@@ -32,6 +32,12 @@ public sealed class ComicsTests : OwnServerTestBase
         await LoadMoreAsync();
         await App.WaitForAsync(() => comics.Items.Count == 27);
         Assert.Equal(27, comics.Items.ToArray().Select(o => o.Id).Distinct().Count());
+
+        // Two loads at once ask for the pages in turn.
+        await OnUiAsync(() => comics.ReloadCommand.Execute(null));
+        await App.WaitForAsync(() => comics.Items.Count == 20);
+        Assert.True(await TwoLoadsAtOnceAsync(comics.Items, () => comics.LoadItemsPageCommand.Execute(false)));
+        Assert.Equal(27, comics.Items.Count);
     }
 
     [Fact]
@@ -112,6 +118,8 @@ public sealed class ComicsTests : OwnServerTestBase
         await OnUiAsync(() => { Find<Entry>().Text = "ash ember"; search.SearchCommand.Execute(null); });
         await App.WaitForAsync(() => search.Results.Count == 2);
         Assert.Equal(["Ash and Ember, 2019, Kiln Press, 12 issues", "Ash and Ember: Cinders, 2020, Kiln Press, 4 issues"], Titles(search.Results));
+        Assert.True(await TwoLoadsAtOnceAsync(search.Results, () => search.SearchCommand.Execute(null)));
+        Assert.Equal(2, search.Results.Count);
 
         await ClickAsync(search.Commands!, search.Results[0], "Choose this");
         await App.WaitForRouteAsync("//comics");
@@ -149,6 +157,10 @@ public sealed class ComicsTests : OwnServerTestBase
         Assert.Equal(["#2 Kindling", "#3 Blaze", "#4 Extra"], Titles(issues.Items).Take(3));
         await LoadMoreAsync();
         await App.WaitForAsync(() => issues.Items.Count == 108);
+        await OnUiAsync(() => issues.ReloadCommand.Execute(null));
+        await App.WaitForAsync(() => issues.Items.Count == 100);
+        Assert.True(await TwoLoadsAtOnceAsync(issues.Items, () => issues.LoadItemsPageCommand.Execute(false)));
+        Assert.Equal(108, issues.Items.Count);
 
         await TapViewAsync("not-read");
         await App.WaitForAsync(() => issues.Items.Count == 100 && issues.Items[0].Title == "#1 Sparks");

@@ -24,6 +24,10 @@ public sealed class MoviesNotesTitleTests : OwnServerTestBase
         await App.WaitForAsync(() => movies.Items.Count == 20);
         await LoadMoreAsync();
         await App.WaitForAsync(() => movies.Items.Count == 25);
+        await OnUiAsync(() => movies.ReloadCommand.Execute(null));
+        await App.WaitForAsync(() => movies.Items.Count == 20);
+        Assert.True(await TwoLoadsAtOnceAsync(movies.Items, () => movies.LoadItemsPageCommand.Execute(false)));
+        Assert.Equal(25, movies.Items.Count);
         Assert.DoesNotContain(movies.Items, o => o.Id == "m2");
 
         // Typed into the filter box's search bar, which raises the change.
@@ -82,6 +86,8 @@ public sealed class MoviesNotesTitleTests : OwnServerTestBase
         await App.WaitForAsync(() => notes.Items.Count == 3);
         Assert.Same(notes.Items, list.ItemsSource);
         Assert.Equal(["Ideas", "Reading plan", "Shopping list"], notes.Items.Select(o => o.Title));
+        Assert.True(await TwoLoadsAtOnceAsync(notes.Items, () => notes.ReloadCommand.Execute(null)));
+        Assert.Equal(["Ideas", "Reading plan", "Shopping list"], notes.Items.Select(o => o.Title));
 
         bool PopUp() => page.FindByName<Border>("AddItemPopUp").IsVisible && !page.FindByName<Button>("AddButton").IsVisible;
         await OnUiAsync(() => page.FindByName<Button>("AddButton").Command.Execute(null));
@@ -128,6 +134,7 @@ public sealed class MoviesNotesTitleTests : OwnServerTestBase
         await OpenAsync<NotesPage>("note");
         var closed = await App.InvokeAsync(() => ((View)Shell.GetTitleView(App.CurrentPage)).GetVisualTreeDescendants().OfType<PageTitle>().Single());
         Assert.NotSame(title, closed);
+        await SettledAsync();
         await App.GoToAsync("..");
         await App.WaitForRouteAsync("//notes");
         using (Get<IsWorkingService>().GetWorkingScope())

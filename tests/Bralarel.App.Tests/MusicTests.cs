@@ -209,6 +209,8 @@ public sealed class MusicTests : OwnServerTestBase
         await ClickAsync(search.SearchCommand);
         await App.WaitForAsync(() => search.Results.Count == 3);
         Assert.Equal(["Morning Tide by The Gulls", "Morning Tide (Live) by The Gulls", "Low Water by The Gulls"], search.Results.Select(o => o.Title));
+        Assert.True(await TwoLoadsAtOnceAsync(search.Results, () => search.SearchCommand.Execute(null)));
+        Assert.Equal(3, search.Results.Count);
 
         await OnUiAsync(() => Find<LibraryItemsList>().Commands[0].Command.Execute(search.Results[0]));
         await App.WaitForRouteAsync("music");
@@ -241,6 +243,12 @@ public sealed class MusicTests : OwnServerTestBase
         Assert.Equal(["a", "b"], PlayerIds());
         Assert.Equal(1, last);
         Assert.Same(current, List.CurrentItem);
+
+        // A current track absent from the new list goes once playback leaves it.
+        await OnUiAsync(() => player.SetPlaylist([Item("c")]));
+        Assert.Equal(["b", "c"], PlayerIds());
+        await OnUiAsync(() => { player.PlayItem("c"); player.Pause(); });
+        await App.WaitForAsync(() => string.Join(",", PlayerIds()) == "c");
     }
 
     [Fact]
@@ -258,6 +266,13 @@ public sealed class MusicTests : OwnServerTestBase
         Assert.Equal(["A", "C"], PlayerIds());
         await OnUiAsync(() => { player.PlayItem("C"); player.Pause(); });
         await App.WaitForAsync(() => string.Join(",", PlayerIds()) == "C");
+
+        // Replaced by a version with its own id, the old version is the one that goes.
+        await OnUiAsync(() => { player.Append([Item("d")]); player.Replace("C", Item("C")); });
+        var replacement = List.Items[1];
+        await OnUiAsync(() => { player.PlayItem("d"); player.Pause(); });
+        await App.WaitForAsync(() => List.Items.Count == 2);
+        Assert.Same(replacement, List.Items[0]);
     }
 
     [Fact]

@@ -1,7 +1,9 @@
+using System.Reflection;
 using Bralarel.App.Pages;
 using Bralarel.App.Services;
 using Bralarel.App.Views;
 using Bralarel.Client;
+using Cloud.Dralenex.Shared.Maui.Services;
 
 namespace Bralarel.App.Tests;
 
@@ -69,10 +71,25 @@ public class StartAndLoginTests(ServerFixture server) : AppTestBase(server)
         await App.WaitForAsync(() => home.DefaultViewModel.Statistics.Count > 0);
         Assert.Equal("Comics", home.DefaultViewModel.Statistics[0].LibraryName);
         Assert.All(home.DefaultViewModel.Statistics[0].Recent!, o => Assert.NotNull(o.ProgressFormatted));
+        // Loaded again, the statistics replace the shown ones.
+        Assert.True(await TwoLoadsAtOnceAsync(home.DefaultViewModel.Statistics, () => home.DefaultViewModel.LoadCommand.Execute(null)));
+        Assert.Equal("Comics", Assert.Single(home.DefaultViewModel.Statistics).LibraryName);
 
         var header = await App.InvokeAsync(() => ((Element)App.Shell.FlyoutHeader).GetVisualTreeDescendants().OfType<ProfileDisplay>().Single());
         await App.WaitForAsync(() => header.GetVisualTreeDescendants().OfType<Label>().Single().Text == profile.DisplayName);
         Assert.Equal($"{Server.Url}/api/common/avatarimage/{profile.Avatar}/128x128?apiKey={apiKey}", header.ProfileAvatarUrl);
+
+        // An image whose address changes before the first download ends shows the newer address.
+        var newer = Server.Url + "/updates/Bralarel.App_2.0.0.0.msix?newer";
+        // CachedImage keeps the cache service of the first app started in this process (whose
+        // folder may have gone with its test).
+        var cache = (RemoteResourceCacheService)typeof(CachedImage).GetField("_remoteResourceCacheService", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        Directory.CreateDirectory((string)typeof(RemoteResourceCacheService).GetField("_cachePath", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(cache)!);
+        var newerPath = await cache.Get(new Uri(newer));
+        var image = await App.InvokeAsync(() => new CachedImage { Url = Server.Url + "/updates/Bralarel.App_2.0.0.0.msix?older" });
+        await OnUiAsync(() => image.Url = newer);
+        await Task.Delay(500);
+        Assert.Equal(newerPath, ((FileImageSource)await App.InvokeAsync(() => image.Source)).File);
     }
 
     [Fact]

@@ -87,8 +87,8 @@ internal partial class BookViewerPageViewModel : ObservableObject
                 }
 
                 // This runs only after 200 ms without scrolling, which keeps server updates of the
-                // visible paragraph infrequent.
-                Task.Run(UpdateFirstVisibleParagraph);
+                // visible paragraph infrequent. It reads the views, so it runs on the main thread.
+                MainThread.InvokeOnMainThreadAsync(UpdateFirstVisibleParagraph);
             });
 
         LoadState();
@@ -352,7 +352,8 @@ internal partial class BookViewerPageViewModel : ObservableObject
             _ => "text",
         };
 
-        if (type == "img")
+        // An img with a paragraph index is added below as a marked view, so only once.
+        if (type == "img" && !node.Attributes.Contains("data-paragraph-index"))
         {
             target.Children.Add(new Image()
             {
@@ -416,11 +417,11 @@ internal partial class BookViewerPageViewModel : ObservableObject
                 0;
 
             // The saved paragraph only moves forward within a page. The server receives the index
-            // minus one, never below 0.
-            if (CurrentPage.FirstVisibleParagraph < index)
+            // minus one, never below 0; the local index follows only once the server has it.
+            if (CurrentPage.FirstVisibleParagraph < index
+                && await _bookLibraryClient.ContentItemUpdateFirstVisibleParagraphAsync(CurrentBook.Id, CurrentPageNumber, Math.Max((index - 1), 0)).SwallowException())
             {
                 CurrentPage.FirstVisibleParagraph = index;
-                await _bookLibraryClient.ContentItemUpdateFirstVisibleParagraphAsync(CurrentBook.Id, CurrentPageNumber, Math.Max((index - 1), 0));
             }
         }
     }

@@ -34,6 +34,8 @@ internal partial class BooksPageViewModel : ObservableObject
 	/// </summary>
 	private int _nextPageNumber = 0;
 
+	private readonly SemaphoreSlim _loadLock = new ( 1, 1 );
+
 	private const int _pageSize = 20;
 
 	[ObservableProperty]
@@ -73,44 +75,57 @@ internal partial class BooksPageViewModel : ObservableObject
 
 	private async Task LoadItemsPageAsync ( bool reset = false )
 	{
-		_logger.Trace ( $"LoadItemsPageAsync reset: {reset} _nextPageNumber: {_nextPageNumber}." );
-
-		if ( reset )
+		// One load at a time: a second request waits for the one under way, so it asks for the
+		// next page, and a reset never meets the rows of an older load.
+		await _loadLock.WaitAsync ( );
+		try
 		{
-			Items.Clear ( );
-			_nextPageNumber = 0;
-		}
+			_logger.Trace ( $"LoadItemsPageAsync reset: {reset} _nextPageNumber: {_nextPageNumber}." );
 
-		// The scope is taken after the reset so clearing the list is not counted as work; it is
-		// released when the method returns, including the early return on a failed load.
-		using var workingScope = _isWorkingService.GetWorkingScope ( );
-
-		var result = await _bookLibraryClient.ContentItemsListAsync ( _nextPageNumber, _pageSize, null, Filter.Text, Filter.JoinedSelectedViews, null, null, null, null, null, Filter.JoinedSelectedTags ( ), null, null, null, null, null, null, null ).RetryAndSwallowException ( "messages.errorWhileLoadingItems" );
-
-		if ( result == null )
-		{
-			return;
-		}
-
-		// The page counter advances only after a successful response, so a failed request retries
-		// the same page on the next threshold event instead of skipping it.
-		_nextPageNumber++;
-
-		foreach ( var o in result.CurrentPage )
-		{
-			Items.Add ( o );
-		}
-
-		// Initials are bound to the UI, so they are replaced on the main thread; the item list
-		// above is filled from the calling thread.
-		MainThread.BeginInvokeOnMainThread ( ( ) =>
-		{
-			Filter.Initials.Clear ( );
-			foreach ( var o in result.Initials )
+			if ( reset )
 			{
-				Filter.Initials.Add ( o );
+				await MainThread.InvokeOnMainThreadAsync ( Items.Clear );
+				_nextPageNumber = 0;
 			}
-		} );
+
+			// The scope is taken after the reset so clearing the list is not counted as work; it is
+			// released when the method returns, including the early return on a failed load.
+			using var workingScope = _isWorkingService.GetWorkingScope ( );
+
+			var result = await _bookLibraryClient.ContentItemsListAsync ( _nextPageNumber, _pageSize, null, Filter.Text, Filter.JoinedSelectedViews, null, null, null, null, null, Filter.JoinedSelectedTags ( ), null, null, null, null, null, null, null ).RetryAndSwallowException ( "messages.errorWhileLoadingItems" );
+
+			if ( result == null )
+			{
+				return;
+			}
+
+			// The page counter advances only after a successful response, so a failed request retries
+			// the same page on the next threshold event instead of skipping it.
+			_nextPageNumber++;
+
+			// The item list and the initials are bound to the UI, so both are changed on the main
+			// thread; the initials are replaced.
+			await MainThread.InvokeOnMainThreadAsync ( ( ) =>
+			{
+				foreach ( var o in result.CurrentPage )
+				{
+					Items.Add ( o );
+				}
+			} );
+
+			MainThread.BeginInvokeOnMainThread ( ( ) =>
+			{
+				Filter.Initials.Clear ( );
+				foreach ( var o in result.Initials )
+				{
+					Filter.Initials.Add ( o );
+				}
+			} );
+		}
+		finally
+		{
+			_loadLock.Release ( );
+		}
 	}
 
 	public Action LoadTagsAction => LoadTags;

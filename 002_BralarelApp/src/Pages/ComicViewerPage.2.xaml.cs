@@ -197,9 +197,9 @@ internal partial class ComicViewerPageViewModel : ObservableObject
                 var success = await TaskHelper.RetryAndSwallowException(
                     _comicLibraryClient.ContainerItemRemoveAsync(CurrentSeries!.Id),
                     "messages.errorWhileRemovingItem");
-                // The delete message is sent whether or not removal succeeded. Only navigation
-                // away depends on success.
-                _messenger.Send(new ItemEventMessage<Series>(CurrentSeries, ItemEventType.Delete));
+                // The delete message and navigation away both depend on success.
+                if (success)
+                    _messenger.Send(new ItemEventMessage<Series>(CurrentSeries, ItemEventType.Delete));
                 if (success)
                 {
                     await Shell.Current.GoToAsync(@"../../");

@@ -25,6 +25,7 @@ internal partial class HomePageViewModel : ObservableObject
     private readonly GlobalStateService _globalStateService;
     private ComicLibraryClient _comicLibraryClient;
     private CurrentProfileClient _currentProfileClient;
+    private readonly HttpClient _httpClient = new();
 
     public HomePageViewModel(GlobalStateService globalStateService)
     {
@@ -35,16 +36,14 @@ internal partial class HomePageViewModel : ObservableObject
         {
             if (o)
             {
-                // One HttpClient is shared by both clients, and each true signal builds a new pair
-                // with the current server address and key.
-                var httpClient = new HttpClient();
-
-                _comicLibraryClient = new ComicLibraryClient(_globalStateService.ServerUrl, httpClient)
+                // One HttpClient, kept for the view model's life, is shared by both clients, and each
+                // true signal builds a new pair with the current server address and key.
+                _comicLibraryClient = new ComicLibraryClient(_globalStateService.ServerUrl, _httpClient)
                 {
                     ApiKey = _globalStateService.ApiKey
                 };
 
-                _currentProfileClient = new CurrentProfileClient(_globalStateService.ServerUrl, httpClient)
+                _currentProfileClient = new CurrentProfileClient(_globalStateService.ServerUrl, _httpClient)
                 {
                     ApiKey = _globalStateService.ApiKey
                 };
@@ -81,27 +80,29 @@ internal partial class HomePageViewModel : ObservableObject
 
     private async Task LoadComicLibraryStatisticsAsync()
     {
-        // Each call adds a new entry and never clears the list, so every load that finishes
-        // appends another statistics item.
+        // Each load replaces the entry, so reloading shows the statistics once.
         var statistics = await _comicLibraryClient.StatisticsAsync();
 
         statistics.LibraryName = LocalizeHelper.Localize(statistics.LibraryName);
         
-        // This runs on a pool thread from Task.Run, not on the UI thread, while the page binds to
-        // this collection.
-        Statistics.Add(statistics);
+        // The page binds to this collection, so it is changed on the UI thread.
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            Statistics.Clear();
+            Statistics.Add(statistics);
+        });
     }
 
     [RelayCommand]
     public void Load()
     {
-        Task.Run(LoadAsync);
+        Task.Run(() => LoadAsync().RetryAndSwallowException("messages.errorWhileLoadingItems"));
     }
 
     private async Task LoadAsync()
     {
-        // Both requests start together; WhenAll waits for both, and an exception from either ends
-        // up in the task that Task.Run returns.
+        // Both requests start together; WhenAll waits for both, and an exception from either is
+        // reported by Load.
         var tasks = new[]
         {
             LoadProfileAsync(),

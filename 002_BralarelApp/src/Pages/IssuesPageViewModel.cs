@@ -23,6 +23,7 @@ internal partial class IssuesPageViewModel : ObservableObject
     
     private readonly int _pageSize = 100;
     private int _nextPageNumber;
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
     
     [ObservableProperty]
     private ObservableCollection<BaseItem> _items = [];
@@ -187,18 +188,28 @@ internal partial class IssuesPageViewModel : ObservableObject
 
     private async Task LoadItemsPageAsync(bool reset = false)
     {
-        if (reset)
+        // One load at a time: a second request waits for the one under way, so it asks for the
+        // next page, and a reset never meets the rows of an older load.
+        await _loadLock.WaitAsync();
+        try
         {
-            _nextPageNumber = 0;
+            if (reset)
+            {
+                _nextPageNumber = 0;
+            }
+
+            // skip is passed the page counter, not an item offset, so with _pageSize 100 the third
+            // call sends skip 2, take 100; the counter only advances when a page actually arrived.
+            var loadTask = _comicLibraryClient.ContentItemsListAsync(skip: _nextPageNumber, take: _pageSize, text: Filter.Text, views: Filter.JoinedSelectedViews, seriesId: Series.Id);
+
+            if (await ProcessLoadItems(loadTask, reset) is not null)
+            {
+                _nextPageNumber++;
+            }
         }
-        
-        // skip is passed the page counter, not an item offset, so with _pageSize 100 the third
-        // call sends skip 2, take 100; the counter only advances when a page actually arrived.
-        var loadTask = _comicLibraryClient.ContentItemsListAsync(skip: _nextPageNumber, take: _pageSize, text: Filter.Text, views: Filter.JoinedSelectedViews, seriesId: Series.Id);
-        
-        if (await ProcessLoadItems(loadTask, reset) is not null)
+        finally
         {
-            _nextPageNumber++;
+            _loadLock.Release();
         }
     }
     
@@ -224,20 +235,24 @@ internal partial class IssuesPageViewModel : ObservableObject
         var result = await TaskHelper.RetryAndSwallowException(loadTask, "messages.errorWhileLoadingItems");
         if (result is not null)
         {
-            // Clearing waits until the new page has loaded, so a failed reload keeps the old items
-            // on screen.
-            if (reset)
+            // The list is changed on the main thread that it binds from.
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
-                Items.Clear();
-            }
+                // Clearing waits until the new page has loaded, so a failed reload keeps the old items
+                // on screen.
+                if (reset)
+                {
+                    Items.Clear();
+                }
 
-            foreach (var issue in result.CurrentPage)
-            {
-                // The number is prefixed in place on the object returned by the server; issues are
-                // only prefixed as they arrive here or in ReloadSingleItemAsync.
-                issue.Title = $"#{issue.Number} {issue.Title}";
-                Items.Add(issue);
-            }
+                foreach (var issue in result.CurrentPage)
+                {
+                    // The number is prefixed in place on the object returned by the server; issues are
+                    // only prefixed as they arrive here or in ReloadSingleItemAsync.
+                    issue.Title = $"#{issue.Number} {issue.Title}";
+                    Items.Add(issue);
+                }
+            });
         }
 
         return result;

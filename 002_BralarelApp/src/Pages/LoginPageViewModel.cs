@@ -64,6 +64,11 @@ internal partial class LoginPageViewModel : ObservableObject
         // name, manufacturer or model changes gets a new key instead.
         var apiKeyDisplayName = $"{DeviceInfo.Name} ({DeviceInfo.Manufacturer} {DeviceInfo.Model})";
         var iProfile = await TaskHelper.RetryAndSwallowException(profileClient.SingleAsync(CancellationToken.None), "messages.authenticationError");
+        // A null profile means the call failed after retries and the error was already shown.
+        if (iProfile is null)
+        {
+            return;
+        }
         // The first key with this display name is reused; duplicates are ignored.
         var apiKey = iProfile.ApiKeys.FirstOrDefault(x => x.DisplayName == apiKeyDisplayName);
         if (apiKey is not null)

@@ -68,9 +68,10 @@ internal partial class MovieViewerPageViewModel : ObservableObject
                     _movieLibraryClient.ContentItemRemoveAsync(CurrentMovie!.Id),
                     "messages.errorWhileRemovingItem");
 
-                // The delete message is sent even when removal failed, so listeners hear of it
-                // regardless of success.
-                _messenger.Send(new ItemEventMessage<Movie>(CurrentMovie!, ItemEventType.Delete));
+                // The delete message is sent only when removal succeeded, so lists keep a movie
+                // that is still on the server.
+                if (success)
+                    _messenger.Send(new ItemEventMessage<Movie>(CurrentMovie!, ItemEventType.Delete));
 
                 if (success)
                     await Shell.Current.GoToAsync("../../", true);

@@ -38,6 +38,7 @@ internal partial class MoviesPageViewModel : ObservableObject
     /// It is the paginated result that give us the next page
     /// </summary>
     private int _nextPageNumber = 0;
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
 
     [ObservableProperty]
     private ObservableCollection<BaseItem> items = [];
@@ -126,43 +127,57 @@ internal partial class MoviesPageViewModel : ObservableObject
     /// </summary>
     private async Task LoadItemsPageAsync(bool reset = false)
     {
-        // reset can be used to restart the list from the first page
-        _logger.Trace($"LoadItemsPageAsync reset: {reset} _nextPageNumber: {_nextPageNumber}.");
-
-        if (reset)
+        // One load at a time: a second request waits for the one under way, so it asks for the
+        // next page, and a reset never meets the rows of an older load.
+        await _loadLock.WaitAsync();
+        try
         {
-            Items.Clear();
-            _nextPageNumber = 0;
+            // reset can be used to restart the list from the first page
+            _logger.Trace($"LoadItemsPageAsync reset: {reset} _nextPageNumber: {_nextPageNumber}.");
+
+            if (reset)
+            {
+                await MainThread.InvokeOnMainThreadAsync(Items.Clear);
+                _nextPageNumber = 0;
+            }
+
+            using var _ = _isWorkingService.GetWorkingScope();
+
+            MoviePageable? result = await TaskHelper.RetryAndSwallowException(
+                _movieLibraryClient.ContentItemsListAsync(_nextPageNumber, _pageSize, null, Filter.Text, Filter.JoinedSelectedViews, null, null, null, null, null, Filter.JoinedSelectedTags(), null),
+                "messages.errorWhileLoadingItems");
+
+            if (result is null)
+            {
+                return;
+            }
+
+            // The counter advances only after a non-null result. A failed or swallowed request leaves
+            // it unchanged, so the next call asks for the same page again.
+            _nextPageNumber++;
+
+            // The list is filled on the main thread that it binds from.
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                foreach (Movie movie in result.CurrentPage)
+                {
+                    Items.Add(movie);
+                }
+            });
+
+            // Initials are rebuilt on the main thread from each page's result. Only the initials of
+            // the most recently loaded page remain.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                Filter.Initials.Clear();
+                foreach (string initial in result.Initials)
+                    Filter.Initials.Add(initial);
+            });
         }
-
-        using var _ = _isWorkingService.GetWorkingScope();
-
-        MoviePageable? result = await TaskHelper.RetryAndSwallowException(
-            _movieLibraryClient.ContentItemsListAsync(_nextPageNumber, _pageSize, null, Filter.Text, Filter.JoinedSelectedViews, null, null, null, null, null, Filter.JoinedSelectedTags(), null),
-            "messages.errorWhileLoadingItems");
-
-        if (result is null)
+        finally
         {
-            return;
+            _loadLock.Release();
         }
-
-        // The counter advances only after a non-null result. A failed or swallowed request leaves
-        // it unchanged, so the next call asks for the same page again.
-        _nextPageNumber++;
-
-        foreach (Movie movie in result.CurrentPage)
-        {
-            Items.Add(movie);
-        }
-
-        // Initials are rebuilt on the main thread from each page's result. Only the initials of
-        // the most recently loaded page remain.
-        MainThread.BeginInvokeOnMainThread(() =>
-        {
-            Filter.Initials.Clear();
-            foreach (string initial in result.Initials)
-                Filter.Initials.Add(initial);
-        });
     }
 
     [RelayCommand]

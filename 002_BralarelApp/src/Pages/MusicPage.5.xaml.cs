@@ -357,13 +357,13 @@ internal partial class MusicPageViewModel : ObservableObject
     {
         using var ws = _isWorkingService.GetWorkingScope();
         // A single 60 second timeout covers both the HTTP download and the save dialog.
-        var cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        using var cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var streamUrl = _globalStateService.ServerUrl + track.RawStreamUrl;
         using var httpClient = new HttpClient();
-        var stream = await httpClient.GetStreamAsync(streamUrl, cancellationToken.Token);
-        // The file saver shows UI, so it runs on the main thread. This method returns before the
-        // save finishes.
-        MainThread.BeginInvokeOnMainThread(async () =>
+        using var stream = await httpClient.GetStreamAsync(streamUrl, cancellationToken.Token);
+        // The file saver shows UI, so it runs on the main thread. This method waits for the save,
+        // so the client and the stream stay open until it has read them.
+        await MainThread.InvokeOnMainThreadAsync(async () =>
         {
             var result = await _fileSaver.SaveAsync(track.FileName, stream, cancellationToken.Token);
             if (result.IsSuccessful)
@@ -389,12 +389,12 @@ internal partial class MusicPageViewModel : ObservableObject
         var cancellationToken = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         var streamUrl = _globalStateService.ServerUrl + track.StreamUrl;
         using var httpClient = new HttpClient();
-        var stream = await httpClient.GetStreamAsync(streamUrl, cancellationToken.Token);
+        using var stream = await httpClient.GetStreamAsync(streamUrl, cancellationToken.Token);
         // The file name comes from the server. GetCacheFilePath throws if it would resolve outside
         // the cache directory.
         var tmpFilePath = GetCacheFilePath(track.FileName);
         Directory.CreateDirectory(Microsoft.Maui.Storage.FileSystem.CacheDirectory);
-        await using var tmpFileStream = File.OpenWrite(tmpFilePath);
+        await using var tmpFileStream = File.Create(tmpFilePath);
         await stream.CopyToAsync(tmpFileStream, cancellationToken.Token);
         // The stream is closed before sharing so the whole file is on disk when the share sheet
         // reads it.

@@ -14,8 +14,11 @@ internal partial class NotesPageViewModel : ObservableObject
     private readonly GlobalStateService _globalStateService;
     private readonly NotesClient _notesClient;
     private readonly IsWorkingService _isWorkingService;
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
 
     private readonly Logger _logger = LogManager.GetCurrentClassLogger();
+    // Shared by every notes view model, so building one opens no new connections.
+    private static readonly HttpClient _httpClient = new();
 
     [ObservableProperty] private ObservableCollection<BaseNote> _items = new();
     [ObservableProperty] private string _newNoteTitle;
@@ -26,8 +29,7 @@ internal partial class NotesPageViewModel : ObservableObject
     {
         _globalStateService = globalStateService;
         _isWorkingService = isWorkingService;
-        var httpClient = new HttpClient();
-        _notesClient = new NotesClient(_globalStateService.ServerUrl, httpClient)
+        _notesClient = new NotesClient(_globalStateService.ServerUrl, _httpClient)
         {
             ApiKey = _globalStateService.ApiKey
         };
@@ -53,33 +55,47 @@ internal partial class NotesPageViewModel : ObservableObject
 
     private async Task LoadItemsAsync(bool reset = false)
     {
-        _logger.Trace($"LoadItemsAsync reset: {reset}.");
-
-        // The list is cleared before the request, so a failed load leaves it empty; without reset
-        // the fetched notes are appended to what is already shown.
-        if (reset)
+        // One load at a time, so a reload waits for the load under way instead of adding its
+        // notes next to it.
+        await _loadLock.WaitAsync();
+        try
         {
-            Items.Clear();
+            _logger.Trace($"LoadItemsAsync reset: {reset}.");
+
+            // The list is cleared before the request, so a failed load leaves it empty; without reset
+            // the fetched notes are appended to what is already shown.
+            if (reset)
+            {
+                await MainThread.InvokeOnMainThreadAsync(Items.Clear);
+            }
+
+
+            // The working scope is disposed when the method exits, including the early return after a
+            // failed load.
+            using var _ = _isWorkingService.GetWorkingScope();
+
+            var notes =
+                await TaskHelper.RetryAndSwallowException(_notesClient.ListAsync(), "messages.errorWhileLoadingItems");
+
+            // A null result means the retries failed and the exception was swallowed, so the current
+            // items are kept.
+            if (notes == null)
+            {
+                return;
+            }
+
+            // The list is filled on the main thread that it binds from.
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                foreach (var item in notes)
+                {
+                    Items.Add(item);
+                }
+            });
         }
-
-
-        // The working scope is disposed when the method exits, including the early return after a
-        // failed load.
-        using var _ = _isWorkingService.GetWorkingScope();
-
-        var notes =
-            await TaskHelper.RetryAndSwallowException(_notesClient.ListAsync(), "messages.errorWhileLoadingItems");
-
-        // A null result means the retries failed and the exception was swallowed, so the current
-        // items are kept.
-        if (notes == null)
+        finally
         {
-            return;
-        }
-
-        foreach (var item in notes)
-        {
-            Items.Add(item);
+            _loadLock.Release();
         }
     }
 

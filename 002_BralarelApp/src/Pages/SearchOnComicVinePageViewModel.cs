@@ -83,16 +83,20 @@ namespace Bralarel.App.Pages
                 // instead of being cleared.
                 if (result != null)
                 {
-                    Results.Clear();
-                    foreach (var item in result)
+                    // The results are bound, so they are replaced on the main thread.
+                    await MainThread.InvokeOnMainThreadAsync(() =>
                     {
-                        Results.Add(new BaseItem
+                        Results.Clear();
+                        foreach (var item in result)
                         {
-                            Title = $"{item.Name}, {item.MoreData}",
-                            PreviewImageUrl = item.ImageUrl,
-                            Id = Convert.ToString(item.Key),
-                        });
-                    }
+                            Results.Add(new BaseItem
+                            {
+                                Title = $"{item.Name}, {item.MoreData}",
+                                PreviewImageUrl = item.ImageUrl,
+                                Id = Convert.ToString(item.Key),
+                            });
+                        }
+                    });
                 }
             }
         }

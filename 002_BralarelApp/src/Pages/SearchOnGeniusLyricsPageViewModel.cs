@@ -73,16 +73,20 @@ partial class SearchOnGeniusLyricsPageViewModel : ObservableObject
         // results are kept instead of being cleared.
         if (tracks is not null)
         {
-            this.Results.Clear();
-            foreach (var track in tracks)
+            // The results are bound, so they are replaced on the main thread.
+            await MainThread.InvokeOnMainThreadAsync(() =>
             {
-                this.Results.Add(new BaseItem()
+                this.Results.Clear();
+                foreach (var track in tracks)
                 {
-                    Title = track.Full_title,
-                    PreviewImageUrl = track.Song_art_image_url,
-                    Id = Convert.ToString(track.Id)
-                });
-            }
+                    this.Results.Add(new BaseItem()
+                    {
+                        Title = track.Full_title,
+                        PreviewImageUrl = track.Song_art_image_url,
+                        Id = Convert.ToString(track.Id)
+                    });
+                }
+            });
         }
     }
 

@@ -26,6 +26,7 @@ internal partial class SeriesPageViewModel : ObservableObject
     /// </summary>
     private static readonly List<string> _availableViews = ["not-read", "reading", "not-scraped", "potentially-misplaced", "missing-issues", "monitored", "not-monitored", "updated-today", "published"];
     private int _nextPageNumber = 0;
+    private readonly SemaphoreSlim _loadLock = new(1, 1);
     private readonly GlobalStateService _globalStateService;
     private readonly ComicLibraryClient _comicLibraryClient;
     private readonly IMessenger _messenger;
@@ -137,46 +138,60 @@ internal partial class SeriesPageViewModel : ObservableObject
 
     private async Task LoadItemsPageAsync(bool reset = false)
     {
-        // Reset the items collection and page number if requested
-        if (reset)
+        // One load at a time: a second request waits for the one under way, so it asks for the
+        // next page, and a reset never meets the rows of an older load.
+        await _loadLock.WaitAsync();
+        try
         {
-            // Clearing and zeroing the page counter must happen together, otherwise the next
-            // request skips pages or appends to stale rows.
-            Items.Clear();
-            _nextPageNumber = 0;
+            // Reset the items collection and page number if requested
+            if (reset)
+            {
+                // Clearing and zeroing the page counter must happen together, otherwise the next
+                // request skips pages or appends to stale rows.
+                await MainThread.InvokeOnMainThreadAsync(Items.Clear);
+                _nextPageNumber = 0;
+            }
+
+            using var ws = _isWorkingService.GetWorkingScope(null);
+            // Retrieve the page of comic items from the comic library
+            var result = await TaskHelper.RetryAndSwallowException(
+                _comicLibraryClient.ContainerItemsListAsync(
+                    _nextPageNumber,
+                    _pageSize,
+                    search: Filter.Text,
+                    readStatus: Filter.JoinedSelectedViews
+                    ), "messages.errorWhileLoadingItems");
+
+            // A null result means the call failed after retries and the error was already reported;
+            // the page counter is left unchanged so the same page is requested again.
+            if (result == null) return;
+
+            // Increment the page number for the next load
+            _nextPageNumber += 1;
+
+            // Add the retrieved comic items to the items collection, on the main thread that the
+            // list binds from
+            await MainThread.InvokeOnMainThreadAsync(() =>
+            {
+                foreach (var series in result.CurrentPage)
+                {
+                    Items.Add(series);
+                }
+            });
+
+            // Initials are rebuilt on the main thread because the filter box binds to them; they are
+            // replaced, not merged, on every page load.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                // Apply the filter with the retrieved initials
+                Filter.Initials.Clear();
+                foreach (var initial in result.Initials) Filter.Initials.Add(initial);
+            });
         }
-
-        using var ws = _isWorkingService.GetWorkingScope(null);
-        // Retrieve the page of comic items from the comic library
-        var result = await TaskHelper.RetryAndSwallowException(
-            _comicLibraryClient.ContainerItemsListAsync(
-                _nextPageNumber,
-                _pageSize,
-                search: Filter.Text,
-                readStatus: Filter.JoinedSelectedViews
-                ), "messages.errorWhileLoadingItems");
-
-        // A null result means the call failed after retries and the error was already reported;
-        // the page counter is left unchanged so the same page is requested again.
-        if (result == null) return;
-
-        // Increment the page number for the next load
-        _nextPageNumber += 1;
-
-        // Add the retrieved comic items to the items collection
-        foreach (var series in result.CurrentPage)
+        finally
         {
-            Items.Add(series);
+            _loadLock.Release();
         }
-
-        // Initials are rebuilt on the main thread because the filter box binds to them; they are
-        // replaced, not merged, on every page load.
-        MainThread.BeginInvokeOnMainThread(() =>
-        {
-            // Apply the filter with the retrieved initials
-            Filter.Initials.Clear();
-            foreach (var initial in result.Initials) Filter.Initials.Add(initial);
-        });
 
         return;
     }

@@ -116,8 +116,9 @@ internal class MusicPlayer : IMusicPlayer
             else
             {
                 // The current track is absent from the new playlist, so it stays at the head with
-                // the whole new list after it until playback moves on.
+                // the whole new list after it until playback moves on, and is then removed.
                 incoming.ForEach(_list.Items.Add);
+                _pendingRemovals.Add(currentId!);
             }
 
             CheckLastTrack(current);
@@ -268,16 +269,16 @@ internal class MusicPlayer : IMusicPlayer
     {
         // Deferred removals run only here, after playback has moved on; the new current item is
         // skipped even if its id is pending, so it is never removed while it plays. Searching from
-        // the end keeps indices valid while removing.
+        // the start finds the old version of a replaced track before its replacement after it.
         if (_pendingRemovals.Count > 0)
         {
-            for (var i = _list.Items.Count - 1; i >= 0; i--)
+            for (var i = 0; i < _list.Items.Count; i++)
             {
                 // Each pending id is cleared on its first match, so only one item per id is
                 // removed.
                 if (_list.Items[i] != newItem && _pendingRemovals.Remove(IdOf(_list.Items[i])!))
                 {
-                    _list.Items.RemoveAt(i);
+                    _list.Items.RemoveAt(i--);
                 }
             }
         }

@@ -23,7 +23,7 @@ internal partial class CachedImage
 	private void OnUrlChanged(string value)
 	{
 		// Source is assigned on the main thread, and the cache lookup is awaited inside that
-		// callback.
+		// callback. A lookup that ends after Url has changed again leaves Source to the newer one.
 		MainThread.BeginInvokeOnMainThread(async () =>
 		{
 			if (Uri.TryCreate(value, UriKind.Absolute, out var uri))
@@ -32,11 +32,13 @@ internal partial class CachedImage
 				// with no host, so it is treated as server-relative and prefixed with ServerUrl.
 				if (!string.IsNullOrEmpty(uri.Host))
 				{
-					Source = await _remoteResourceCacheService.Get(uri);
+					var path = await _remoteResourceCacheService.Get(uri);
+					if (Url == value) Source = path;
 				}
 				else
 				{
-					Source = await _remoteResourceCacheService.Get(new Uri(_globalStateervice.ServerUrl + value));
+					var path = await _remoteResourceCacheService.Get(new Uri(_globalStateervice.ServerUrl + value));
+					if (Url == value) Source = path;
 				}
 			}
 			else
@@ -46,7 +48,8 @@ internal partial class CachedImage
 				{
 					// If the combined address is still invalid, Source is left unchanged and keeps
 					// the previous picture.
-					Source = await _remoteResourceCacheService.Get(uriWithBase);
+					var path = await _remoteResourceCacheService.Get(uriWithBase);
+					if (Url == value) Source = path;
 				}
 			}
 		});

@@ -39,6 +39,7 @@ internal partial class CheckBoxExtended : ContentView
 		{
 			_fontSize = value;
 			OnPropertyChanged(nameof(FontSize));
+			if (Model != null) AdjustFont();
 		}
 	}
 	#endregion
@@ -56,13 +57,18 @@ internal partial class CheckBoxExtended : ContentView
 	{
 		InitializeComponent();
 		this.PropertyChanged += CheckBoxExtended_PropertyChanged;
+		// The model being replaced no longer reaches this view.
+		this.PropertyChanging += (_, e) =>
+		{
+			if (e.PropertyName == nameof(Model) && Model != null) Model.PropertyChanged -= Model_PropertyChanged;
+		};
 	}
 
 	private void CheckBoxExtended_PropertyChanged(object? sender, PropertyChangedEventArgs e)
 	{
 		if (e.PropertyName == nameof(Model) && Model != null)
 		{
-			// Each new Model gets this handler added; the previous model's handler is not removed.
+			// Each new Model gets this handler added; the previous model's was removed on change.
 			// A null Model leaves AdjustedFontSize as it was.
 			Model.PropertyChanged += Model_PropertyChanged;
 			AdjustFont();

@@ -48,6 +48,8 @@ internal partial class CheckBoxTreeView : ContentView
 
     
 
+    private double _indent;
+
     void RecursiveReset(CheckBoxExtendedModel model)
     {
         model.IsChecked = false;
@@ -62,8 +64,9 @@ internal partial class CheckBoxTreeView : ContentView
     {
         var depth = Model?.FirstOrDefault()?.Depth ?? 0;
         // Indent comes from the first item's Depth, for example depth 2 with LevelIndent 10 adds
-        // 20 to the left margin.
-        this.Margin = new Thickness(left: this.Margin.Left + (depth * LevelIndent), top: this.Margin.Top, right: this.Margin.Right, bottom: this.Margin.Bottom);
+        // 20 to the left margin; the indent of an earlier Model is taken off first.
+        this.Margin = new Thickness(left: this.Margin.Left - _indent + (depth * LevelIndent), top: this.Margin.Top, right: this.Margin.Right, bottom: this.Margin.Bottom);
+        _indent = depth * LevelIndent;
     }
 }
 internal class CheckedChangedExtendedEventArgs
