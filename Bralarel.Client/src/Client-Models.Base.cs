@@ -1,5 +1,5 @@
-// Models the given files and the app name but that were not shipped: written here in the shape of
-// the generated ones (System.Text.Json, camelCase names).
+// The base models and the other types the clients and the app use, in the shape of the generated
+// ones (System.Text.Json, camelCase names).
 #nullable enable
 
 namespace Bralarel.Client;
@@ -78,7 +78,7 @@ public partial class ApiKey
     [JsonPropertyName("displayName")] public string? DisplayName { get; set; }
 }
 
-// Types the given models name; nothing here reads their fields.
+// Types the generated models name; nothing here reads their fields.
 public partial class Session { }
 public partial class PlayList { }
 public partial class LinkedIdentity { }
