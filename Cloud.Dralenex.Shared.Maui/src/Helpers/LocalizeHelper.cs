@@ -19,12 +19,12 @@ public static class LocalizeHelper
         {
             foreach(var file in Directory.GetFiles("Languages"))
             {
-                var langauge = JsonNode.Parse(File.ReadAllText(file), new(), new()
+                var languageFile = JsonNode.Parse(File.ReadAllText(file), new(), new()
                 {
                     AllowTrailingCommas = true
                 });
 
-                _languageFiles.Add(Path.GetFileNameWithoutExtension(file).ToLower(), langauge!);
+                _languageFiles.Add(Path.GetFileNameWithoutExtension(file).ToLower(), languageFile!);
             }
         }
     }

@@ -12,7 +12,7 @@ public static class NotificationHelper
     /// Does nothing when the app has no window. The text goes through Localize, so a resource key
     /// or a plain message both work.
     /// </summary>
-    public static async Task ShowToast(string messageOrResurceKey)
+    public static async Task ShowToast(string messageOrResourceKey)
     {
         var currentWindow = Application.Current?.Windows.FirstOrDefault();
         if (currentWindow is null)
@@ -21,7 +21,7 @@ public static class NotificationHelper
         await MainThread.InvokeOnMainThreadAsync(async () =>
         {
             // 14 is the text size. Any failure while showing the toast is swallowed.
-            await Toast.Make(LocalizeHelper.Localize(messageOrResurceKey), duration: ToastDuration.Short, 14)
+            await Toast.Make(LocalizeHelper.Localize(messageOrResourceKey), duration: ToastDuration.Short, 14)
             .Show()
             .SwallowException();
         });
@@ -30,21 +30,19 @@ public static class NotificationHelper
     /// Returns false when the app has no window. The alert runs on the main thread, and every label
     /// goes through Localize.
     /// </summary>
-    public static async Task<bool> ShowAcceptDeclineDialog(string titleOrResurceKey, string messageOrResourcekey, string acceptLabelOrResourceKey, string declineLabelOrResourceKey)
+    public static async Task<bool> ShowAcceptDeclineDialog(string titleOrResourceKey, string messageOrResourceKey, string acceptLabelOrResourceKey, string declineLabelOrResourceKey)
     {
         var currentWindow = Application.Current?.Windows.FirstOrDefault();
         if (currentWindow is null)
             return false;
 
-        var accepted = await MainThread.InvokeOnMainThreadAsync(async () =>
+        return await MainThread.InvokeOnMainThreadAsync(async () =>
         {
             return await currentWindow.Page?.DisplayAlert(
-                        LocalizeHelper.Localize(titleOrResurceKey),
-                        LocalizeHelper.Localize(messageOrResourcekey),
+                        LocalizeHelper.Localize(titleOrResourceKey),
+                        LocalizeHelper.Localize(messageOrResourceKey),
                         LocalizeHelper.Localize(acceptLabelOrResourceKey),
                         LocalizeHelper.Localize(declineLabelOrResourceKey));
         });
-
-        return accepted;
     }
 }

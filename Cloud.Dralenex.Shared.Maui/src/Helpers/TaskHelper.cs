@@ -55,8 +55,8 @@ public static class TaskHelper
             exceptionCallBack?.Invoke(ex);
         }
 
-    return await Task.FromResult(default(T)!);
-}
+        return default(T)!;
+    }
 
 
     /// <summary>

@@ -32,19 +32,19 @@ public static class CursorExtensions
 
             nativeVisualElement.PointerEntered += (s, e) =>
             {
-                if (s is UIElement uIElement)
+                if (s is UIElement uiElement)
                 {
-                    uIElement.ChangeCursor(InputCursor.CreateFromCoreCursor(new(GetCursor(cursor), 1)));
+                    uiElement.ChangeCursor(InputCursor.CreateFromCoreCursor(new(GetCursor(cursor), 1)));
                 }
             };
 
             nativeVisualElement.PointerExited += (s, e) =>
             {
-                if (s is UIElement uIElement)
+                if (s is UIElement uiElement)
                 {
                     // Leaving the element always restores the arrow, not whatever cursor was shown
                     // before entering.
-                    uIElement.ChangeCursor(InputCursor.CreateFromCoreCursor(new(GetCursor(CursorIcons.Arrow), 1)));
+                    uiElement.ChangeCursor(InputCursor.CreateFromCoreCursor(new(GetCursor(CursorIcons.Arrow), 1)));
                 }
             };
         };

@@ -12,13 +12,13 @@ public static class ServiceHelper
     /// </summary>
     public static IServiceProvider? Current => IPlatformApplication.Current?.Services;
 
-    //
-    // Summary:
-    //     Get service of type T from the IPlatformApplication.Current.Services.
-    //
-    // Returns:
-    //     A service of type T. Note that T can be any nullable type. The DI system will
-    //     return null if no service registration for type T is found.
+    /// <summary>
+    /// Get service of type T from the IPlatformApplication.Current.Services.
+    /// </summary>
+    /// <returns>
+    /// A service of type T. Note that T can be any nullable type. The DI system will
+    /// return null if no service registration for type T is found.
+    /// </returns>
     public static T? GetService<T>()
         where T : class
     {

@@ -45,8 +45,7 @@ public class UpdateService : ManifestUpdateCheckerBase
 
         try
         {
-            var package = await this.GetAvailableUpdateAsync();
-            if (package != null)
+            if (await this.GetAvailableUpdateAsync() != null)
             {
                 this.NewVersionAvailableSubject.OnNext(true);
             }
@@ -68,9 +67,9 @@ public class UpdateService : ManifestUpdateCheckerBase
         {
             using var stream = await client.GetStreamAsync(remoteManifest.PackageUri);
 
-            var docPath = KnownFolders.GetPath(KnownFolder.Downloads);
+            var downloadsPath = KnownFolders.GetPath(KnownFolder.Downloads);
 
-            var downloadFileName = Path.Combine(docPath, Path.GetFileName(remoteManifest.PackageUri));
+            var downloadFileName = Path.Combine(downloadsPath, Path.GetFileName(remoteManifest.PackageUri));
 
             try
             {
