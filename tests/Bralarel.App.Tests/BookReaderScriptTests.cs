@@ -1,4 +1,4 @@
-// The EPUB reader's page (002_BralarelApp/src/Resources/Raw/bookviewer) in headless Chromium, driven
+// The EPUB reader's page (Bralarel.App/src/Resources/Raw/bookviewer) in headless Chromium, driven
 // through the DevTools protocol. The test serves the page and two chapters on loopback and plays the
 // HybridWebView bridge: SendRawMessage collects the messages in window.sent.
 using System.Diagnostics;
@@ -76,7 +76,7 @@ public sealed class BookReaderScriptTests : IDisposable
 
     private async Task StartAsync([CallerFilePath] string source = "")
     {
-        var root = Path.Combine(Path.GetDirectoryName(source)!, "../../002_BralarelApp/src/Resources/Raw/bookviewer");
+        var root = Path.Combine(Path.GetDirectoryName(source)!, "../../Bralarel.App/src/Resources/Raw/bookviewer");
         var port = ChromiumWebViewHandler.FreePort();
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();

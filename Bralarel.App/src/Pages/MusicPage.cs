@@ -12,7 +12,7 @@ internal partial class MusicPage : ContentPage
 
     public MusicPage(MusicPageViewModel viewModel)
     {
-        // Set before InitializeComponent so the view model exists when the XAML layout is built.
+        // Set before InitializeComponent so the view model exists when it builds the layout.
         DefaultViewModel = viewModel;
         InitializeComponent();
     }
