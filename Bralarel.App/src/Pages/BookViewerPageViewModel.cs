@@ -39,7 +39,7 @@ internal partial class BookViewerPageViewModel : ObservableObject
 
     private Subject<int> _goToPageSubject { get; } = new();
 
-    private Regex _removeImgTagRegex = MyRegex();
+    private Regex _removeImgTagRegex = ImgTagRegex();
     private readonly HttpClient _httpClient = new();
     #endregion
 
@@ -323,7 +323,7 @@ internal partial class BookViewerPageViewModel : ObservableObject
             await Task.Delay(500);  // Aspetta che il contenuto sia stato caricato
             MainThread.BeginInvokeOnMainThread(async () =>
             {
-                VisualElement vElement = TheStack.GetVisualTreeDescendants().FirstOrDefault(o =>
+                VisualElement savedParagraphView = TheStack.GetVisualTreeDescendants().FirstOrDefault(o =>
                 {
                     if (o is Label label)
                     {
@@ -335,9 +335,9 @@ internal partial class BookViewerPageViewModel : ObservableObject
                     return false;
                 }) as VisualElement;
 
-                if (vElement is not null)
+                if (savedParagraphView is not null)
                 {
-                    await TheScrollView.ScrollToAsync(vElement, ScrollToPosition.Start, false);
+                    await TheScrollView.ScrollToAsync(savedParagraphView, ScrollToPosition.Start, false);
                 }
             });
         });
@@ -400,7 +400,7 @@ internal partial class BookViewerPageViewModel : ObservableObject
     /// </summary>
     private async Task UpdateFirstVisibleParagraph()
     {
-        VisualElement lastVisibleParagraph = TheStack.GetVisualTreeDescendants().FirstOrDefault(o =>
+        VisualElement firstVisibleParagraph = TheStack.GetVisualTreeDescendants().FirstOrDefault(o =>
         {
             if (o is Label label)
             {
@@ -410,10 +410,10 @@ internal partial class BookViewerPageViewModel : ObservableObject
             return false;
         }) as VisualElement;
 
-        if (lastVisibleParagraph is not null)
+        if (firstVisibleParagraph is not null)
         {
-            int index = lastVisibleParagraph.Resources.ContainsKey("paragraphIndex") ?
-                Convert.ToInt32(lastVisibleParagraph.Resources["paragraphIndex"]) :
+            int index = firstVisibleParagraph.Resources.ContainsKey("paragraphIndex") ?
+                Convert.ToInt32(firstVisibleParagraph.Resources["paragraphIndex"]) :
                 0;
 
             // The saved paragraph only moves forward within a page. The server receives the index
@@ -456,6 +456,6 @@ internal partial class BookViewerPageViewModel : ObservableObject
     /// The lazy match stops at the first closing bracket, so each img tag is removed on its own.
     /// </summary>
     [GeneratedRegex("<img .*?>", RegexOptions.Compiled | RegexOptions.IgnoreCase, "it-IT")]
-    private static partial Regex MyRegex();
+    private static partial Regex ImgTagRegex();
     #endregion
 }

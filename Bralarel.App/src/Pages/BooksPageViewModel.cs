@@ -208,13 +208,9 @@ internal partial class BooksPageViewModel : ObservableObject
 		MainThread.BeginInvokeOnMainThread ( async ( ) =>
 		{
 			// The removal request is sent only after the user accepts; declining does nothing.
-			var result = await NotificationHelper.ShowAcceptDeclineDialog ( "ui.pleaseConfirm", "messages.doYouConfirmRemovalSimple", "ui.yes", "ui.no" );
-
-			if ( result )
+			if ( await NotificationHelper.ShowAcceptDeclineDialog ( "ui.pleaseConfirm", "messages.doYouConfirmRemovalSimple", "ui.yes", "ui.no" ) )
 			{
-				var result2 = await _bookLibraryClient.ContentItemRemoveAsync ( book.Id ).RetryAndSwallowException ( "messages.errorWhileRemovingItem" );
-
-				if ( result2 )
+				if ( await _bookLibraryClient.ContentItemRemoveAsync ( book.Id ).RetryAndSwallowException ( "messages.errorWhileRemovingItem" ) )
 				{
 					_messenger.Send ( new ItemEventMessage<Book> ( ( Book ) book, ItemEventType.Delete ) );
 				}
@@ -254,9 +250,7 @@ internal partial class BooksPageViewModel : ObservableObject
 
 	private async Task MarkAs ( BaseItem book, bool read )
 	{
-		var result = await _bookLibraryClient.ContentItemMarkAsAsync ( book.Id, read: read).RetryAndSwallowException ( "messages.errorWhileMarkingItem" );
-
-		if ( result )
+		if ( await _bookLibraryClient.ContentItemMarkAsAsync ( book.Id, read: read).RetryAndSwallowException ( "messages.errorWhileMarkingItem" ) )
 		{
 			_messenger.Send ( new ItemEventMessage<Book> ( ( Book ) book, ItemEventType.Update ) );
 		}

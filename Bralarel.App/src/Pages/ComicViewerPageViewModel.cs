@@ -256,14 +256,14 @@ internal partial class ComicViewerPageViewModel : ObservableObject
         await Task.WhenAll(siblingTasks);
     }
 
-    private async Task<string?> DownloadPage(int pageNumber)
+    private async Task<string?> DownloadPage(int pageIndex)
     {
         // Out-of-range indices return null, so callers can ask for neighbours at either end of the
         // issue without checking.
-        if (CurrentIssue != null && pageNumber >= 0 && pageNumber < CurrentIssue.Length)
+        if (CurrentIssue != null && pageIndex >= 0 && pageIndex < CurrentIssue.Length)
         {
             // PagesUrls holds paths relative to the server, so they are joined to ServerUrl here.
-            string imageUrl = _globalStateService.ServerUrl + CurrentIssue.PagesUrls[pageNumber];
+            string imageUrl = _globalStateService.ServerUrl + CurrentIssue.PagesUrls[pageIndex];
             return await _remoteResourceCacheService.Get(new Uri(imageUrl));
         }
 

@@ -67,9 +67,7 @@ internal partial class HomePageViewModel : ObservableObject
 
     private async Task LoadProfileAsync()
     {
-        var profile = await _currentProfileClient.SingleAsync();
-
-        Profile = profile;
+        Profile = await _currentProfileClient.SingleAsync();
     }
 
     [RelayCommand]

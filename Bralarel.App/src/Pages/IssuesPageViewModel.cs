@@ -289,11 +289,9 @@ internal partial class IssuesPageViewModel : ObservableObject
         MainThread.BeginInvokeOnMainThread(async () =>
         {
             // The removal is sent only after the user accepts; declining changes nothing.
-            bool pleaseConfirm = await NotificationHelper.ShowAcceptDeclineDialog("ui.pleaseConfirm", "messages.doYouConfirmRemovalSimple", "ui.yes", "ui.no");
-            if (pleaseConfirm)
+            if (await NotificationHelper.ShowAcceptDeclineDialog("ui.pleaseConfirm", "messages.doYouConfirmRemovalSimple", "ui.yes", "ui.no"))
             {
-                bool remove = await TaskHelper.RetryAndSwallowException(_comicLibraryClient.ContentItemRemoveAsync(issue.Id), "messages.errorWhileRemovingItem");
-                if (remove)
+                if (await TaskHelper.RetryAndSwallowException(_comicLibraryClient.ContentItemRemoveAsync(issue.Id), "messages.errorWhileRemovingItem"))
                 {
                     // The delete message makes this view model, and any other listener, drop the
                     // issue; the series update lets series views refresh their counts.

@@ -36,7 +36,7 @@ internal partial class LoginPageViewModel : ObservableObject
 
         // The scope is disposed on every return path, which clears the working flag that IsWorking
         // mirrors.
-        using var _ctx = _isWorkingService.GetWorkingScope();
+        using var workingScope = _isWorkingService.GetWorkingScope();
 
         if (string.IsNullOrEmpty(ServerUrl) ||
             string.IsNullOrEmpty(Username) ||
@@ -63,14 +63,14 @@ internal partial class LoginPageViewModel : ObservableObject
         // The display name is the match key for reusing an existing API key, so a device whose
         // name, manufacturer or model changes gets a new key instead.
         var apiKeyDisplayName = $"{DeviceInfo.Name} ({DeviceInfo.Manufacturer} {DeviceInfo.Model})";
-        var iProfile = await TaskHelper.RetryAndSwallowException(profileClient.SingleAsync(CancellationToken.None), "messages.authenticationError");
+        var profile = await TaskHelper.RetryAndSwallowException(profileClient.SingleAsync(CancellationToken.None), "messages.authenticationError");
         // A null profile means the call failed after retries and the error was already shown.
-        if (iProfile is null)
+        if (profile is null)
         {
             return;
         }
         // The first key with this display name is reused; duplicates are ignored.
-        var apiKey = iProfile.ApiKeys.FirstOrDefault(x => x.DisplayName == apiKeyDisplayName);
+        var apiKey = profile.ApiKeys.FirstOrDefault(x => x.DisplayName == apiKeyDisplayName);
         if (apiKey is not null)
         {
             _globalStateService.ApiKey = apiKey.Key;

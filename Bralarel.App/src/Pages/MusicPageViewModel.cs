@@ -432,14 +432,14 @@ internal partial class MusicPageViewModel : ObservableObject
     {
         // Only one artist stays selected: all others are cleared first. Nothing changes if the
         // artist is not among the tags.
-        CheckBoxExtendedModel? albumFolder = Filter.Tags?.FirstOrDefault(o => o.Label == track.ArtistName);
-        if (albumFolder != null)
+        CheckBoxExtendedModel? artistTag = Filter.Tags?.FirstOrDefault(o => o.Label == track.ArtistName);
+        if (artistTag != null)
         {
             Filter.Tags.ForEach(o =>
             {
                 o.IsChecked = false;
             });
-            albumFolder.IsChecked = true;
+            artistTag.IsChecked = true;
             FilterChanged();
         }
     }
@@ -447,20 +447,20 @@ internal partial class MusicPageViewModel : ObservableObject
     [RelayCommand]
     public void SameAlbumAs(Track track)
     {
-        CheckBoxExtendedModel? albumFolder = Filter.Tags?.FirstOrDefault(o => o.Label == track.ArtistName);
-        if (albumFolder != null)
+        CheckBoxExtendedModel? artistTag = Filter.Tags?.FirstOrDefault(o => o.Label == track.ArtistName);
+        if (artistTag != null)
         {
             Filter.Tags.ForEach(o =>
             {
                 o.IsChecked = false;
             });
-            albumFolder.IsChecked = true;
+            artistTag.IsChecked = true;
             // The reload runs only when the album is found under the artist. Otherwise the artist
             // selection made above is left without a reload.
-            var album = albumFolder.Children?.FirstOrDefault(o => o.Label == track.AlbumName);
+            var album = artistTag.Children?.FirstOrDefault(o => o.Label == track.AlbumName);
             if (album != null)
             {
-                albumFolder.Children.ForEach(o =>
+                artistTag.Children.ForEach(o =>
                 {
                     o.IsChecked = false;
                 });

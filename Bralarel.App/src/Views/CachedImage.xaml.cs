@@ -9,7 +9,7 @@ namespace Bralarel.App.Views;
 
 internal partial class CachedImage
 {
-	private static readonly GlobalStateService _globalStateervice = ServiceHelper.GetService<GlobalStateService>();
+	private static readonly GlobalStateService _globalStateService = ServiceHelper.GetService<GlobalStateService>();
 	private static readonly RemoteResourceCacheService _remoteResourceCacheService = ServiceHelper.GetService<RemoteResourceCacheService>();
 
 	public CachedImage()
@@ -37,14 +37,14 @@ internal partial class CachedImage
 				}
 				else
 				{
-					var path = await _remoteResourceCacheService.Get(new Uri(_globalStateervice.ServerUrl + value));
+					var path = await _remoteResourceCacheService.Get(new Uri(_globalStateService.ServerUrl + value));
 					if (Url == value) Source = path;
 				}
 			}
 			else
 			{
 				// Gestisci il caso in cui value non è un URI completo
-				if (Uri.TryCreate(_globalStateervice.ServerUrl + value, UriKind.Absolute, out var uriWithBase))
+				if (Uri.TryCreate(_globalStateService.ServerUrl + value, UriKind.Absolute, out var uriWithBase))
 				{
 					// If the combined address is still invalid, Source is left unchanged and keeps
 					// the previous picture.

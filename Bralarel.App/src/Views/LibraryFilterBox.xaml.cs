@@ -60,7 +60,7 @@ internal partial class LibraryFilterBox : Microsoft.Maui.Controls.ContentView
         FilterChangedAction?.Invoke();
     }
 
-    private void Button_Clicked(object sender, System.EventArgs e)
+    private void ToggleButton_Clicked(object sender, System.EventArgs e)
     {
         this.IsExpanded = !this.IsExpanded;
     }
